@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Security;
 using System.Windows;
-using WVDAdmin.Azure;
 
 namespace WVDAdmin
 {

@@ -45,7 +45,7 @@ namespace WVDAdmin
         /// retryMode false, one capacity failure triggers a single recursive retry with a size read
         /// from the error text.
         /// </summary>
-        public static async Task<IVirtualMachine> CreateVmFromImageAsync(string vmName, object imageObj, IResourceGroup resourceGroup, ISubnet subnet, string localAdminName, string localAdminPassword, StorageAccountTypes storageType, VirtualMachineSizeTypes vmSize, string domainJoinUserName, string domainJoinUserPassword, string domainJoinOu, string domainFqdn, RegistrationInfo wvdRegistrationKey, bool isLicenseTypeClient = false, int diskSizeInGb = 0, IAvailabilitySet avSet = null, DeploymentTags deploymentTagsClass = null, string asgIds = "", bool isNetworkAccelerated = false, bool aadOnly = false, bool downloadAgent = true, bool registerMem = false, bool enableSecureBoot = false, bool enableHibernation = false, string lbpoolIds = "", string logAnalyticsWorspaceId = "", string logAnalyticsWorspaceKey = "", string logSepagoAnalyticsWorspaceId = "", string logSepagoAnalyticsWorspaceKey = "", string sepagoLicense = "", string vaultId = "", string vaultKeyUrl = "", string secondNicSubnet = "", bool retryMode = false)
+        public static async Task<IVirtualMachine> CreateVmFromImageAsync(string vmName, object imageObj, IResourceGroup resourceGroup, ISubnet subnet, string localAdminName, string localAdminPassword, StorageAccountTypes storageType, VirtualMachineSizeTypes vmSize, string domainJoinUserName, string domainJoinUserPassword, string domainJoinOu, string domainFqdn, RegistrationInfo wvdRegistrationKey, bool isLicenseTypeClient = false, int diskSizeInGb = 0, IAvailabilitySet avSet = null, DeploymentTagsClass deploymentTagsClass = null, string asgIds = "", bool isNetworkAccelerated = false, bool aadOnly = false, bool downloadAgent = true, bool registerMem = false, bool enableSecureBoot = false, bool enableHibernation = false, string lbpoolIds = "", string logAnalyticsWorspaceId = "", string logAnalyticsWorspaceKey = "", string logSepagoAnalyticsWorspaceId = "", string logSepagoAnalyticsWorspaceKey = "", string sepagoLicense = "", string vaultId = "", string vaultKeyUrl = "", string secondNicSubnet = "", bool retryMode = false)
         {
             // Holds the background-process entry id, so the outer catch can remove the UI entry
             // even when the failure comes before it is assigned.
@@ -778,10 +778,10 @@ namespace WVDAdmin
                     // A script named after the signed-in Azure AD friendly name, if present next
                     // to the executable, replaces the default script. The same rule is applied
                     // again before the join step.
-                    var changePath = AppDomain.CurrentDomain.BaseDirectory + @"\ITPC-WVD-Image-Processing.v31.ps1";
-                    if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + @"\ITPC-WVD-Image-Processing." + MainWindow.DataContextBinding.AuthAzureAdFriendlyName + ".v31.ps1"))
+                    var changePath = AppDomain.CurrentDomain.BaseDirectory + @"\SYDELIX-WVD-Image-Processing.v31.ps1";
+                    if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + @"\SYDELIX-WVD-Image-Processing." + MainWindow.DataContextBinding.AuthAzureAdFriendlyName + ".v31.ps1"))
                     {
-                        changePath = AppDomain.CurrentDomain.BaseDirectory + @"\ITPC-WVD-Image-Processing." + MainWindow.DataContextBinding.AuthAzureAdFriendlyName + ".v31.ps1";
+                        changePath = AppDomain.CurrentDomain.BaseDirectory + @"\SYDELIX-WVD-Image-Processing." + MainWindow.DataContextBinding.AuthAzureAdFriendlyName + ".v31.ps1";
 
                         WVD.Log.Info(vmName + ": Using alternative script: " + changePath);
                     }
@@ -1266,10 +1266,10 @@ namespace WVDAdmin
 
                 WVD.Log.Info(vmName + ": Vm created - applying customizing");
 
-                var joinScriptPath = AppDomain.CurrentDomain.BaseDirectory + @"\ITPC-WVD-Image-Processing.v31.ps1";
-                if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + @"\ITPC-WVD-Image-Processing." + MainWindow.DataContextBinding.AuthAzureAdFriendlyName + ".v31.ps1"))
+                var joinScriptPath = AppDomain.CurrentDomain.BaseDirectory + @"\SYDELIX-WVD-Image-Processing.v31.ps1";
+                if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + @"\SYDELIX-WVD-Image-Processing." + MainWindow.DataContextBinding.AuthAzureAdFriendlyName + ".v31.ps1"))
                 {
-                    joinScriptPath = AppDomain.CurrentDomain.BaseDirectory + @"\ITPC-WVD-Image-Processing." + MainWindow.DataContextBinding.AuthAzureAdFriendlyName + ".v31.ps1";
+                    joinScriptPath = AppDomain.CurrentDomain.BaseDirectory + @"\SYDELIX-WVD-Image-Processing." + MainWindow.DataContextBinding.AuthAzureAdFriendlyName + ".v31.ps1";
 
                     WVD.Log.Info(vmName + ": Using alternative script: " + joinScriptPath);
                 }

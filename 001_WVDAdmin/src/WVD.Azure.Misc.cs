@@ -132,9 +132,7 @@ namespace WVDAdmin
             Guid jobId = App.WvdMainForm.ViewBackGroundProcessesAdd(image.Name, "Adding image to shared image gallery");
             try
             {
-                // When no existing gallery image is passed, galleryImage is null here, so the
-                // subscription comes from a null resource id.
-                var azBase = await WVD.GetAzureAuthentication(GetSubscriptionFromResourceId(galleryImage?.Id));
+                var azBase = await WVD.GetAzureAuthentication(GetSubscriptionFromResourceId(gallery.Id));
                 var tags = DeploymentTagsToDictionary(deploymentTags);
                 // A null galleryImage means a new image definition is created in the gallery
                 // first. It uses the custom image's region and is marked as generalized Windows.

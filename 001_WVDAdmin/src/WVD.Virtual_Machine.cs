@@ -55,7 +55,7 @@ namespace WVDAdmin
                     .WithSizeInGB(newSizeGbyte)
                    .WithHyperVGeneration(osDisk.HyperVGeneration)
                    .WithSku(osDisk.Sku)
-                   .CreateAsync(true);
+                   .CreateAsync(multiThreaded: true);
 
                 // Create temporary storage account
                 Log.Info(vm.Name + ": Creating a temporary storage account");
@@ -66,7 +66,7 @@ namespace WVDAdmin
                 .Define("temp" + Guid.NewGuid().ToString().Replace("-", "").Substring(12).ToLower())
                 .WithRegion(vm.Region)
                 .WithExistingResourceGroup(vm.ResourceGroupName)
-                .CreateAsync(true);
+                .CreateAsync(multiThreaded: true);
 
                 Log.Info(vm.Name + ": Storage account is ready: " + storageAccount.Name);
 

@@ -5,7 +5,6 @@ using Microsoft.Azure.Management.Compute.Fluent;
 using Microsoft.Azure.Management.ResourceManager.Fluent;
 using Microsoft.Azure.Management.ResourceManager.Fluent.Core;
 using Microsoft.Azure.Management.Network.Fluent.Models;
-using ResourceGroup = Microsoft.Azure.Management.ResourceManager.Fluent.Models.ResourceGroup;
 using RG = Microsoft.Azure.Management.ResourceManager.Fluent.Models;
 using System.Threading.Tasks;
 using Microsoft.Azure.Management.Compute.Fluent.Models;
@@ -18,17 +17,16 @@ using RunCommandInput = Microsoft.Azure.Management.Compute.Fluent.Models.RunComm
 using RunCommandInputParameter = Microsoft.Azure.Management.Compute.Fluent.Models.RunCommandInputParameter;
 using InstanceViewStatus = Microsoft.Azure.Management.Compute.Fluent.Models.InstanceViewStatus;
 using VirtualMachineExtensionInstanceView = Microsoft.Azure.Management.Compute.Fluent.Models.VirtualMachineExtensionInstanceView;
+using PowerState = Microsoft.Azure.Management.Compute.Fluent.PowerState;
 using System.Security.Cryptography;
 using Microsoft.Azure.Management.Compute.Fluent.VirtualMachine.Definition;
 using Microsoft.Azure.Management.Compute.Fluent.VirtualMachineScaleSet.Update;
 using Microsoft.Rest.Azure;
-using Microsoft.Azure.Management.Compute.Fluent.VirtualMachine.UpdateDefinition;
 using Microsoft.Azure.Management.Compute.Fluent.VirtualMachineExtension.UpdateDefinition;
 using Microsoft.Azure.Management.Compute.Fluent.VirtualMachine.Update;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Azure.Management.Fluent;
-using AutoUpdaterDotNET;
 using System.Net.Http;
 using Azure.Core;
 using Azure;
@@ -46,11 +44,9 @@ using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
 using Azure.Storage.Sas;
 using System.Windows.Forms;
-using CredentialManagement;
 using System.Xml.Serialization;
 using System.Data.SQLite;
 using static System.Security.Policy.ApplicationTrust;
-using MimeTypes;
 using System.IO.Compression;
 using System.Management.Automation;
 
@@ -59,7 +55,7 @@ namespace WVDAdmin
     public partial class WVD
     {
         // BUILD WVD CUSTOM IMAGES //
-        public static async Task<bool> CreateAvdCustomImageFromTemplateVm(IVirtualMachine templateVm, IResourceGroup targetImageResourceGroup, string targetImageName, DeploymentTagList deploymentTagsClass, string scriptPath)
+        public static async Task<bool> CreateAvdCustomImageFromTemplateVm(IVirtualMachine templateVm, IResourceGroup targetImageResourceGroup, string targetImageName, DeploymentTagsClass deploymentTagsClass, string scriptPath)
         {
             // Registers an entry in the background-process view. Every exit path below must call
             // ViewBackGroundProcessesSub with this id, or the entry stays visible.

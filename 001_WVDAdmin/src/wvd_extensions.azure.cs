@@ -29,7 +29,7 @@ namespace WVDAdmin
         /// Returns false on any failure, after logging it and removing the background-process
         /// entry; returns true only when every step completed.
         /// </summary>
-        private async static Task<bool> CreateImageFromTemplateVM(CaptureVmTemplateClass capture)
+        public async static Task<bool> CreateImageFromTemplateVM(Capture capture, DeploymentTagsClass deploymentTagsClass)
         {
             // Starts as Guid.Empty so the catch block can still pass it to
             // ViewBackGroundProcessesSub when the failure happens before the entry is added.
@@ -172,7 +172,7 @@ namespace WVDAdmin
                 bool isKnown;
                 // Compared by name only; a session host with the same name in another resource
                 // group also counts as known and will be restarted at the end.
-                isKnown = Wvd2.SessionHosts.FindIndex(n => n.Name == templateVm.Name) > -1;
+                isKnown = Wvd2.SessionHosts.FindIndex(n => string.Equals(n.ShortName, templateVm.Name, StringComparison.CurrentCultureIgnoreCase)) > -1;
 
                 if (isKnown)
                 {
@@ -362,8 +362,8 @@ namespace WVDAdmin
                         .WithExistingResourceGroup(templateVm.ResourceGroupName)
                         .WithExistingPrimaryNetworkInterface(nic)
                         .WithSpecializedOSDisk(disk, Microsoft.Azure.Management.Compute.Fluent.Models.OperatingSystemTypes.Windows)
-                        .WithOSDiskCaching(CachingTypes.ReadWrite)
                         .WithOSDiskStorageAccountType(StorageAccountTypes.StandardSSDLRS)
+                        .WithOSDiskCaching(CachingTypes.ReadWrite)
                         .WithSize(templateVm.Size)
                         .WithTags(tags)
                         .CreateAsync(default(CancellationToken), true);
