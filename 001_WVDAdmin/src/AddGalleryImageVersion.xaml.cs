@@ -12,8 +12,6 @@ using static WVDAdmin.MainWindow;
 
 namespace WVDAdmin
 {
-    using static WVD.AzRes;
-
     /// <summary>
     /// Interaction logic for AddGalleryImageVersion.xaml
     /// </summary>
@@ -126,7 +124,7 @@ namespace WVDAdmin
                 var gallery = CbSharedImageGallery.SelectedItem as IGallery;
                 // An image belongs to a gallery when its Id starts with the gallery Id followed by
                 // "/". The slash stops a gallery "g1" from also matching images of "g10".
-                ListItems.GalleryImages = GalleryImages
+                ListItems.GalleryImages = WVD.AzRes.GalleryImages
                     .Where(m => m.Id.StartsWith(gallery.Id + "/"))
                     .OrderBy(n => n.Name)
                     .ToList();

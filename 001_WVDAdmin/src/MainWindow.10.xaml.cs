@@ -13,13 +13,9 @@ using Microsoft.Azure.Management.Network.Fluent;
 using Microsoft.Azure.Management.ResourceManager.Fluent;
 using Microsoft.Azure.Management.ResourceManager.Fluent.Core;
 using Microsoft.Azure.Management.Storage.Fluent;
-using WVD;
+using static WVDAdmin.WVD;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using WVD.Sql;
-using WVD.Utils;
-using WVDMonitoring;
-using static WVDMonitoring.Core;
 
 namespace WVDAdmin
 {
@@ -119,7 +115,7 @@ namespace WVDAdmin
         {
             // Hosts come from every tenant's pools whose Uuid string equals the pool shown in
             // TbHostHostPool; when none match, the sequence is just empty.
-            var sessionHosts = Wvd.RdsTenants.SelectMany(n => n.HostPools.Where(m => m.Uuid.ToString() == TbHostHostPool.Text).SelectMany(o => o.SessionHosts));
+            var sessionHosts = WVD.RdsTenants.SelectMany(n => n.HostPools.Where(m => m.Uuid.ToString() == TbHostHostPool.Text).SelectMany(o => o.SessionHosts));
             sessionHosts?.All(c =>
             {
                 c.IsChecked = false;
@@ -127,7 +123,7 @@ namespace WVDAdmin
             });
 
             DgHosts.ItemsSource = null;
-            DgHosts.ItemsSource = Wvd.RdsTenants.SelectMany(n => n.HostPools.Where(m => m.Uuid.ToString() == TbHostHostPool.Text).SelectMany(o => o.SessionHosts)).ToList();
+            DgHosts.ItemsSource = WVD.RdsTenants.SelectMany(n => n.HostPools.Where(m => m.Uuid.ToString() == TbHostHostPool.Text).SelectMany(o => o.SessionHosts)).ToList();
         }
 
         void CheckAllSessionHosts(object sender, object e)
@@ -139,7 +135,7 @@ namespace WVDAdmin
             }
 
             DgHosts.ItemsSource = null;
-            DgHosts.ItemsSource = Wvd.RdsTenants.SelectMany(n => n.HostPools.Where(m => m.Uuid.ToString() == TbHostHostPool.Text).SelectMany(o => o.SessionHosts)).ToList();
+            DgHosts.ItemsSource = WVD.RdsTenants.SelectMany(n => n.HostPools.Where(m => m.Uuid.ToString() == TbHostHostPool.Text).SelectMany(o => o.SessionHosts)).ToList();
         }
 
         private void TxtFilterHostsChanged(object sender, TextChangedEventArgs e)
@@ -188,7 +184,7 @@ namespace WVDAdmin
         {
             // Guid.Parse throws if _lastUid is null or not a GUID. Host Uuids are compared as
             // Guids here, while the V2 grid matches on the Id string.
-            var selectedItem = Wvd.RdsTenants.SelectMany(x => x.HostPools).SelectMany(y => y.SessionHosts).FirstOrDefault(n => n.Uuid == Guid.Parse(_lastUid));
+            var selectedItem = WVD.RdsTenants.SelectMany(x => x.HostPools).SelectMany(y => y.SessionHosts).FirstOrDefault(n => n.Uuid == Guid.Parse(_lastUid));
             if (selectedItem != null) Clipboard.SetText(selectedItem.SessionHostHealthCheckResultTxt);
         }
 

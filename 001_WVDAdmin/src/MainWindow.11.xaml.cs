@@ -1,4 +1,3 @@
-using AutoUpdaterDotNET;
 using Microsoft.Azure.Management.Compute.Fluent;
 using Microsoft.Azure.Management.Compute.Fluent.Models;
 using Microsoft.Azure.Management.ResourceManager.Fluent;
@@ -26,10 +25,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Media.TextFormatting;
-using WVD;
-using WVD.V2;
+using static WVDAdmin.WVD;
+using static WVDAdmin.WVD.V2;
 using static System.Net.Mime.MediaTypeNames;
-using AutoUpdater = AutoUpdaterDotNET.AutoUpdater;
 using System.Web;
 using Microsoft.Rest.Azure.OData;
 
@@ -93,7 +91,7 @@ namespace WVDAdmin
                     //Provision WVD Host Pool / Workspace Registration
 
                     int tokenRetentionDays = int.Parse(ConfigurationManager.AppSettings["WVD.Token.Retention.WVD2.Days"] ?? "29");
-                    RegistrationInfo wvdRegistration = new RegistrationInfo();
+                    WVD.RegistrationInfo wvdRegistration = new WVD.RegistrationInfo();
                     if (!string.IsNullOrEmpty(DataContextBinding.Rollout.HostPool.TenantGroupName))
                     {
                         // This is a verbatim string, so the marker compared here really contains
@@ -155,7 +153,7 @@ namespace WVDAdmin
 
                             /***************** sepago *****************/
 
-                            if (DataContextBinding.Rollout.UseHostPoolLogAnalyticsForSepagoMonitor)
+                            if (DataContextBinding.Rollout.UseHostPoolLogAnalyticsForPririvoMonitor)
                             {
                                 Log.Warning("Please include sepago Azure Monitor in the template image");
                             }
@@ -204,11 +202,11 @@ namespace WVDAdmin
                     {
                         if (DataContextBinding.Rollout.CustomImageMode) //custom image
                         {
-                            WVD.CreateVmScaleSetFromImageAsync(virtualMachineScaleSetName, DataContextBinding.Rollout.Count, DataContextBinding.Rollout.GalleryImage, DataContextBinding.Rollout.ResourceGroup.IResourceGroupObj, DataContextBinding.Rollout.Subnet.ISubnetObj, DataContextBinding.Rollout.LocalAdminName, DataContextBinding.Rollout.LocalAdminPassword, storageAccountType, vmScaleSetSize, DataContextBinding.Rollout.DomainJoinUserName, DataContextBinding.Rollout.DomainJoinUserPassword, DataContextBinding.Rollout.DomainJoinOu, DataContextBinding.Rollout.DomainFqdn, wvdRegistration, DataContextBinding.Rollout.IsLicenseTypeClient, DataContextBinding.Rollout.AvSet, DataContextBinding.DeploymentTags, writeOnceLogAnalytics, logAnalyticsWorkspaceId, logAnalyticsWorkspaceSharedKey);
+                            WVD.AddScaleSetFromImage(virtualMachineScaleSetName, vmScaleSetSize, DataContextBinding.Rollout.ResourceGroup.IResourceGroupObj, DataContextBinding.Rollout.GalleryImage, storageAccountType, DataContextBinding.Rollout.LocalAdminName, DataContextBinding.Rollout.LocalAdminPassword, DataContextBinding.DeploymentTags, WVD.VirtualAvSetNameForZones, DataContextBinding.Rollout.AvSet, DataContextBinding.Rollout.DomainJoinUserName, DataContextBinding.Rollout.DomainJoinUserPassword, DataContextBinding.Rollout.DomainJoinOu, DataContextBinding.Rollout.DomainFqdn, WVD.TenantId, logAnalyticsWorkspaceId, logAnalyticsWorkspaceSharedKey, DataContextBinding.Rollout.IsLicenseTypeClient, wvdRegistration, DataContextBinding.Rollout.Subnet.ISubnetObj, DataContextBinding.Rollout.Count, false, writeOnceLogAnalytics);
                         }
                         else //platform marketplace image
                         {
-                            WVD.CreateVmScaleSetFromImageAsync(virtualMachineScaleSetName, DataContextBinding.Rollout.Count, DataContextBinding.Rollout.Image, DataContextBinding.Rollout.ResourceGroup.IResourceGroupObj, DataContextBinding.Rollout.Subnet.ISubnetObj, DataContextBinding.Rollout.LocalAdminName, DataContextBinding.Rollout.LocalAdminPassword, storageAccountType, vmScaleSetSize, DataContextBinding.Rollout.DomainJoinUserName, DataContextBinding.Rollout.DomainJoinUserPassword, DataContextBinding.Rollout.DomainJoinOu, DataContextBinding.Rollout.DomainFqdn, wvdRegistration, DataContextBinding.Rollout.IsLicenseTypeClient, DataContextBinding.Rollout.AvSet, DataContextBinding.DeploymentTags, writeOnceLogAnalytics, logAnalyticsWorkspaceId, logAnalyticsWorkspaceSharedKey);
+                            WVD.AddScaleSetFromImage(virtualMachineScaleSetName, vmScaleSetSize, DataContextBinding.Rollout.ResourceGroup.IResourceGroupObj, DataContextBinding.Rollout.Image, storageAccountType, DataContextBinding.Rollout.LocalAdminName, DataContextBinding.Rollout.LocalAdminPassword, DataContextBinding.DeploymentTags, WVD.VirtualAvSetNameForZones, DataContextBinding.Rollout.AvSet, DataContextBinding.Rollout.DomainJoinUserName, DataContextBinding.Rollout.DomainJoinUserPassword, DataContextBinding.Rollout.DomainJoinOu, DataContextBinding.Rollout.DomainFqdn, WVD.TenantId, logAnalyticsWorkspaceId, logAnalyticsWorkspaceSharedKey, DataContextBinding.Rollout.IsLicenseTypeClient, wvdRegistration, DataContextBinding.Rollout.Subnet.ISubnetObj, DataContextBinding.Rollout.Count, false, writeOnceLogAnalytics);
                         }
                     }
                 }
@@ -218,8 +216,8 @@ namespace WVDAdmin
 
                     //Provision WVD Host Pool / Workspace Registration
 
-                    RegistrationInfo wvdRegistration = new RegistrationInfo();
-                    HostPool hostPool = null;
+                    WVD.RegistrationInfo wvdRegistration = new WVD.RegistrationInfo();
+                    WVD.V2.HostPool hostPool = null;
                     if (!string.IsNullOrEmpty(DataContextBinding.Rollout.HostPool.TenantGroupName))
                     {
                         if (DataContextBinding.Rollout.HostPool.TenantGroupName == @"\\WVD2\\")  //wvd2
@@ -255,7 +253,7 @@ namespace WVDAdmin
 
                             /***************** sepago *****************/
 
-                            if (DataContextBinding.Rollout.UseHostPoolLogAnalyticsForSepagoMonitor)
+                            if (DataContextBinding.Rollout.UseHostPoolLogAnalyticsForPririvoMonitor)
                             {
                                 Log.Info("Try to get sepago configuration from registry");
                                 string sepagoWorkspaceResourceId = "";
@@ -271,7 +269,7 @@ namespace WVDAdmin
                                 try
                                 {
                                     sepagoLicense = (string)key.GetValue("LogAnalyticsCustomSetting01", "");
-                                    sepagoWorkspaceResourceId = (string)key.GetValue("LogAnalyticsDefaultSepagoMonitorWorkspace", "");
+                                    sepagoWorkspaceResourceId = (string)key.GetValue("LogAnalyticsDefaultPririvoMonitorWorkspace", "");
 
                                     if (string.IsNullOrEmpty(sepagoWorkspaceResourceId))
                                     {

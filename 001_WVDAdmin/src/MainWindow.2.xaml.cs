@@ -437,7 +437,7 @@ namespace WVDAdmin
             DataContextBinding.Rollout.WriteToRegistry();
             // This isn't awaited. The rollout settings are written to the registry first, so they
             // persist even if the rollout fails.
-            WVD.RolsavCreateScaleSetAsync(DataContextBinding.Rollout, DataContextBinding.DeploymentTags);
+            BuildRolloutButton_Click(sender, e);
         }
         #endregion Scale out
 
@@ -450,11 +450,11 @@ namespace WVDAdmin
             // one location is chosen. Otherwise a plain image is captured.
             if (DataContextBinding.Capture.UseComputeGallery && DataContextBinding.Capture.GalleryLocations != null && DataContextBinding.Capture.GalleryLocations.Count > 0 && DataContextBinding.Capture.Gallery != null && DataContextBinding.Capture.GalleryImage != null)
             {
-                WVD.CreateImageFromTemplate2Async(DataContextBinding.Capture, DataContextBinding.DeploymentTags);
+                WVD.CreateImageFromTemplateVM(DataContextBinding.Capture, DataContextBinding.DeploymentTags);
             }
             else
             {
-                WVD.CreateImageFromTemplateAsync(DataContextBinding.Capture.Vm, DataContextBinding.Capture.ScriptPath, DataContextBinding.Capture.ImageName, DataContextBinding.Capture.ResourceGroup.IResourceGroupObj, DataContextBinding.DeploymentTags);
+                WVD.CreateAvdCustomImageFromTemplateVm(DataContextBinding.Capture.Vm, DataContextBinding.Capture.ResourceGroup.IResourceGroupObj, DataContextBinding.Capture.ImageName, DataContextBinding.DeploymentTags, DataContextBinding.Capture.ScriptPath);
             }
         }
         #endregion Create capture

@@ -1,4 +1,3 @@
-using AutoUpdaterDotNET;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -9,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using WVD.V2;
+using static WVDAdmin.WVD.V2;
 
 namespace WVDAdmin
 {

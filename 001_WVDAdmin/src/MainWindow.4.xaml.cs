@@ -1,4 +1,3 @@
-using AutoUpdaterDotNET;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -49,7 +48,7 @@ namespace WVDAdmin
             try
             {
                 IVirtualMachineScaleSetVM source = WVD.AzRes.ScaleSetVms.FirstOrDefault(c => c.Id == _lastAzureId);
-                IVirtualMachineScaleSet parent = WVD.AzRes.ScaleSets.FirstOrDefault(c => c.Id == source.ParentVirtualMachineScaleSet.Id);
+                IVirtualMachineScaleSet parent = WVD.AzRes.ScaleSets.FirstOrDefault(c => c.Id == source.Parent.Id);
                 // The parent scale set's image-version tag holds a date with '#' characters that
                 // are stripped before parsing. A missing tag, null source or parent, or an
                 // unparsable date throws and ends up in the catch below.

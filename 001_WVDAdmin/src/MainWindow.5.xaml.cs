@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Azure.Management.ResourceManager.Fluent.Core;
-using WVDAdmin.SettingsPages;
-using WvdManager;
 
 namespace WVDAdmin
 {

@@ -314,7 +314,8 @@ namespace WVDAdmin
             if (em != null)
             {
                 WVD.LogoffRdsUserMessage(em);
-                // The host view is refreshed after the logoff request is made.
+                // The session's host is refreshed after the logoff request, so _lastUid moves to it.
+                _lastUid = WVD.GetRdsSessionHost(em)?.Uuid.ToString() ?? _lastUid;
                 RefreshSessionHost(null, null);
             }
         }

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Azure.Management.Compute.Fluent;
+using Microsoft.Azure.Management.Compute.Fluent.Models;
 using static WVDAdmin.WVD;
 using TextBox = System.Windows.Controls.TextBox;
 
@@ -111,6 +113,7 @@ namespace WVDAdmin
             {
                 var pool = new HostPool
                 {                    
+                    HostPoolName = _ShowSubscription ? (pool2.Name + " ² (" + GetSubscriptionNameFromResourceId(pool2.Id) + ")") : (pool2.Name + " ²"),
                     TenantGroupName = "\\\\WVD2\\\\",
                     TenantName = pool2.Id
                 };

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Windows;
-using WVD;
+using static WVDAdmin.WVD;
 using Microsoft.Azure.Management.Compute.Fluent.Models;
 using Microsoft.Azure.Management.Fluent;
 using Microsoft.Azure.Management.Compute.Fluent;
-using static WVD.Logging;
-using Vhds = WVD.Logging.Tracepoints.Vhds;
-using Cosmos = WVD.Logging.Tracepoints.Cosmos;
 
 namespace WVDAdmin
 {
@@ -20,7 +17,7 @@ namespace WVDAdmin
         /// An empty marketPlaceImage means custom-image mode, and the preselection then uses image.
         /// A non-empty value is matched against the marketplace Id values, and image is not read.
         /// </summary>
-        private void RolloutSessionHosts(HostPool hostPool, IVirtualMachineCustomImage image, IResourceGroupDetail resourceGroup, string marketPlaceImage="")
+        private void RolloutSessionHosts(HostPool hostPool, IVirtualMachineCustomImage image=null, IResourceGroupDetail resourceGroup=null, string marketPlaceImage="")
         {
             // this is important to trigger certificates intion
             TabImageRollout.Visibility = Visibility.Visible;
@@ -77,14 +74,14 @@ namespace WVDAdmin
 
             if (string.IsNullOrEmpty(marketPlaceImage))
             {
-                // The image parameter is dereferenced here in custom-image mode, so it must not be
-                // null when marketPlaceImage is empty.
-                DataContextBinding.Rollout.Image = DataContextBinding.Rollout.Images.FirstOrDefault(n => n.IVirtualMachineCustomImageObj?.Id == image.Id);
+                // Without an image (rollout for a host pool) nothing matches here, and the default
+                // further down applies.
+                DataContextBinding.Rollout.Image = DataContextBinding.Rollout.Images.FirstOrDefault(n => n.IVirtualMachineCustomImageObj?.Id == image?.Id);
                 DataContextBinding.PropertiesChanged();
                 // Set a second time after PropertiesChanged. The first assignment can be dropped
                 // when the refreshed Images list reaches the bound control, and re-selecting the
                 // same entry restores it. The same holds for the host pool selection further down.
-                DataContextBinding.Rollout.Image = DataContextBinding.Rollout.Images.FirstOrDefault(n => n.IVirtualMachineCustomImageObj?.Id == image.Id);
+                DataContextBinding.Rollout.Image = DataContextBinding.Rollout.Images.FirstOrDefault(n => n.IVirtualMachineCustomImageObj?.Id == image?.Id);
             } else
             {
                 DataContextBinding.Rollout.Image = DataContextBinding.Rollout.Images.FirstOrDefault(n => n.MarketPlaceId == marketPlaceImage);
@@ -115,7 +112,7 @@ namespace WVDAdmin
                 // hostPool.TenantName compares against.
                 var hp = new HostPool
                 {
-                    HostPoolName = Constants._ShowSubscription?(hp2.Name + " ² (" + GetSubscriptionNameFromResourceId(hp2.Id) + ")"):(hp2.Name + " ²"),
+                    HostPoolName = WVD._ShowSubscription?(hp2.Name + " ² (" + GetSubscriptionNameFromResourceId(hp2.Id) + ")"):(hp2.Name + " ²"),
                     TenantGroupName = "\\\\WVD2\\\\",     // yes I shouldnt hard code it
                     TenantName = hp2.Id
                 };
@@ -172,9 +169,9 @@ namespace WVDAdmin
             // in a named default when the value is still null. If no default matches either, the
             // value stays null.
             DataContextBinding.Rollout.Image = DataContextBinding.Rollout.Image ?? DataContextBinding.Rollout.Images.FirstOrDefault(n => n.Name.Contains("WVDBase"));
-            DataContextBinding.Rollout.GalleryImage = DataContextBinding.Rollout.GalleryImages?.FirstOrDefault(n => n.ImageLabel.Contains("WVDBase"));
+            DataContextBinding.Rollout.GalleryImage = DataContextBinding.Rollout.GalleryImages?.FirstOrDefault(n => n.Name.Contains("WVDBase"));
             DataContextBinding.Rollout.HostPool = DataContextBinding.Rollout.HostPool ?? DataContextBinding.Rollout.HostPools.FirstOrDefault();
-            DataContextBinding.Rollout.Subnet = DataContextBinding.Rollout.Subnet ?? DataContextBinding.Rollout.Subnets.FirstOrDefault(n => n.TenantName == "vNet01" && n.Name == "SN_AZ_WVD2");
+            DataContextBinding.Rollout.Subnet = DataContextBinding.Rollout.Subnet ?? DataContextBinding.Rollout.Subnets.FirstOrDefault(n => n.ISubnetObj.Parent.Name == "vNet01" && n.Name == "SN_AZ_WVD2");
             DataContextBinding.Rollout.ResourceGroup = DataContextBinding.Rollout.ResourceGroup ?? DataContextBinding.Rollout.ResourceGroups.FirstOrDefault(n => n.Name == "Template-RG");
             DataContextBinding.Rollout.VmSize = DataContextBinding.Rollout.VmSize ?? DataContextBinding.Rollout.VmSizes.FirstOrDefault(n => n.Name == "StandardDS3Plus");
             DataContextBinding.Rollout.VmScaleSetSize = DataContextBinding.Rollout.VmScaleSetSize ?? DataContextBinding.Rollout.VmScaleSetSizes.FirstOrDefault(n => n.Name == "StandardDS3__PromoV2");

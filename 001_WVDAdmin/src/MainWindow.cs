@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Azure.Management.Compute.Fluent;
-using WVD;
+using static WVDAdmin.WVD;
 
 namespace WVDAdmin {
 

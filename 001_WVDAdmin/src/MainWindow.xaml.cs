@@ -6,7 +6,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using AutoUpdaterDotNET;
 using Microsoft.Win32;
 
 namespace WVDAdmin
@@ -168,7 +167,7 @@ namespace WVDAdmin
                     TabV2RemoteApp.Visibility = Visibility.Visible;
                     TabControlSelector.SelectedItem = TabV2RemoteApp;
                     DataContextBinding.PropertiesChanged();
-                    BtRemoteAppSaveChanges.IsEnabled = false;
+                    BtRemoteAppV2SaveChanges.IsEnabled = false;
                     break;
                 case "V2AppGroup":
                     _lastUid = selectedItem.Uid;
@@ -177,7 +176,7 @@ namespace WVDAdmin
                     TabV2AppGroup.Visibility = Visibility.Visible;
                     TabControlSelector.SelectedItem = TabV2AppGroup;
                     DataContextBinding.PropertiesChanged();
-                    BtAppGroupSaveChanges.IsEnabled = false;
+                    BtAppGroupSaveChangesV2.IsEnabled = false;
                     break;
                 case "V2Desktop":
                     _lastUid = selectedItem.Uid;
@@ -212,7 +211,7 @@ namespace WVDAdmin
                     TabV2AppGroup.Visibility = Visibility.Visible;
                     TabControlSelector.SelectedItem = TabV2AppGroup;
                     DataContextBinding.PropertiesChanged();
-                    BtAppGroupSaveChanges.IsEnabled = false;
+                    BtAppGroupSaveChangesV2.IsEnabled = false;
                     break;
                 case "V2SessionHosts":
                     _lastUid = selectedItem.Uid;

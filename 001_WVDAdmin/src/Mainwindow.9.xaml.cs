@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Windows.Navigation;
+using System.Threading.Tasks;
 using Microsoft.Azure.Management.Compute.Fluent;
 using Microsoft.Win32;
 
@@ -103,12 +104,9 @@ namespace WVDAdmin
             foreach (WVD.SessionHost sessionHost in CollectionViewSource.GetDefaultView(DgHosts.ItemsSource))
                 if (sessionHost.IsChecked)
                 {
-                    // This query takes every user session in the host pool, not only those on the
-                    // checked host, and it is repeated for each checked host, so one session can
-                    // be logged off more than once.
                     var userSessions = WVD.RdsTenants
                         .SelectMany(n => n.HostPools.Where(m => m.Uuid.ToString() == TbHostHostPool.Text)
-                            .SelectMany(o => o.UserSessions)).ToList();
+                            .SelectMany(o => o.UserSessions)).Where(u => u.SessionHostName == sessionHost.SessionHostName).ToList();
 
                     foreach (var userSession in userSessions)
                     {
@@ -268,9 +266,14 @@ namespace WVDAdmin
                             "' on all selected virtual machines?\n\nDescription:\n" + customScript.Description + "\n",
                             customScript?.Name ?? "", MessageBoxButton.OKCancel,
                             MessageBoxImage.Question) == MessageBoxResult.OK)
-                        foreach (WVD.VmShortInfo vm in CollectionViewSource.GetDefaultView(DgVms.ItemsSource))
-                            if (vm.IsChecked)
-                                WVD.EnableHibernation(vm, customScript.FilePath);
+                        foreach (WVD.SessionHost sessionHost in CollectionViewSource.GetDefaultView(DgHosts.ItemsSource))
+                            if (sessionHost.IsChecked)
+                                WVD.EnableHibernation(new WVD.VmShortInfo
+                                {
+                                    Name = sessionHost.SessionHostName.Split('.')[0],
+                                    Id = WVD.GetAzVmFromId(sessionHost.azureVmId).Item1?.Id,
+                                    VmId = sessionHost.azureVmId
+                                }, customScript.FilePath);
 
                     return;
                 }

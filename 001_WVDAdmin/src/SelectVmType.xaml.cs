@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using Microsoft.Azure.Management.Compute.Fluent.Models;
 
 namespace WVDAdmin
 {

@@ -4,7 +4,6 @@ using Azure.Identity;
 using Azure.ResourceManager;
 using Azure.ResourceManager.Compute;
 using Azure.ResourceManager.Resources;
-using AutoUpdaterDotNET;
 using Microsoft.Azure.Management.Compute.Fluent;
 using Microsoft.Azure.Management.Fluent;
 using Microsoft.Azure.Management.ResourceManager.Fluent;
@@ -21,24 +20,19 @@ using System.Linq;
 using System.Management.Automation;
 using System.Net;
 using System.Threading;
-using Resource = Microsoft.Azure.Management.Compute.Fluent.Models.Resource;
 using DiskSkuTypes = Microsoft.Azure.Management.Compute.Fluent.Models.DiskSkuTypes;
 using System.Runtime.InteropServices;
 using System.Windows.Input;
 using System.Threading.Tasks;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
-using WVDAdmin.View;
 using System.Windows;
 using Formatting = Newtonsoft.Json.Formatting;
 using static System.Net.Mime.MediaTypeNames;
 using System.Web;
 using System.Xml.Linq;
-using Tenant = WVDAdmin.View.AdminModifyUsers.Tenant;
 using System.Net.Http.Headers;
 using Azure.ResourceManager.Network.Models;
-using VirtualNetworksResource = Azure.ResourceManager.Network.VirtualNetworkResource;
-using VirtualNetworkResource = Microsoft.Azure.Management.Network.Fluent.IVirtualNetwork;
 
 
 

@@ -361,18 +361,21 @@ namespace WVDAdmin
                         //HOST POOL SCHEMA
                         List<HostPool> pool = RdsTenants.FirstOrDefault(a => a.Uuid.ToString() == tenantTree.Uid)?.HostPools;
                         if (pool != null)
-                            foreach (HostPool a in pool)
-                                if (TreeViewItemExist(tenantTree.Items, a.Uuid) == false)
+                            foreach (HostPool p in pool)
+                                if (TreeViewItemExist(tenantTree.Items, p.Uuid) == false)
                                 {
-                                    var newHostPool = NewTreeView(a.Uuid.ToString(), a.HostPoolName, "HostPool.png", "HostPool");
+                                    var newHostPool = NewTreeView(p.Uuid.ToString(), p.HostPoolName, "HostPool.png", "HostPool");
                                     tenantTree.Items.Add(newHostPool);
                                 }
+
+                        // Null when the pool node was removed above (its pool is gone): go on with the
+                        // next node.
+                        if (hostPoolTree == null)
+                            continue;
 
                         //APPGROUP SCHEMA
                         var hp = GetRdsHostPool(hostPools.Uid);
 
-                        // Throws if the host pool node has no matching pool in the model. Either
-                        // the pool node was just removed or the pool is absent from the model.
                         foreach (AppGroup b in hp.AppGroups)
                             if (TreeViewItemExist(hostPoolTree.Items, b.Uuid) == false)
                             {

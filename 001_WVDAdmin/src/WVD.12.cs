@@ -118,7 +118,7 @@ namespace WVDAdmin
                         "if ((Test-Path ($ScriptRoot+'\\Microsoft.RDInfra.RDAgent.msi')) -eq $false) {" +
                         "    write-host 'Downloading RDAgent';" +
                         "    Invoke-WebRequest -Uri 'https://query.prod.cms.rt.microsoft.com/cms/api/am/binary/RWrmXv' -OutFile ($ScriptRoot+'\\Microsoft.RDInfra.RDAgent.msi');};" +
-                        "if ((Test-Path ($ScriptRoot+'\\Microsoft.RDInfra.RDAgentBootLoader.msi ')) -eq $false) {" +
+                        "if ((Test-Path ($ScriptRoot+'\\Microsoft.RDInfra.RDAgentBootLoader.msi')) -eq $false) {" +
                         "    write-host 'Downloading RDBootloader';" +
                         "    Invoke-WebRequest -Uri 'https://query.prod.cms.rt.microsoft.com/cms/api/am/binary/RWrxrH' -OutFile ($ScriptRoot+'\\Microsoft.RDInfra.RDAgentBootLoader.msi');};" +
                         "Uninstall-Package -Name 'Remote Desktop Agent Boot Loader' -AllVersions -Force -ErrorAction SilentlyContinue;" +

@@ -169,6 +169,14 @@ namespace WVDAdmin
                     }
                 }
                 
+                [JsonIgnore]
+                public string Subscription {
+                    get 
+                    { 
+                        return WVD.GetSubscriptionNameFromResourceId(this.Id);
+                    }
+                }
+                
                 [JsonProperty("properties")]
                 public WorkSpaceProperties Properties { get; set; }
 
@@ -260,6 +268,14 @@ namespace WVDAdmin
                     get 
                     { 
                         return this.Location + " : " + this.Id;
+                    }
+                }
+                
+                [JsonIgnore]
+                public string Subscription {
+                    get 
+                    { 
+                        return WVD.GetSubscriptionNameFromResourceId(this.Id);
                     }
                 }
                 

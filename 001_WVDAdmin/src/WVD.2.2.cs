@@ -52,7 +52,7 @@ namespace WVDAdmin
             try
             {
                 RestClient restClient = await GetAzureRestClient();
-                var request = new HttpRequestMessage(HttpMethod.Get, ManagementUri + resourceId + "/providers/microsoft.insights/diagnosticSettings?api-version=2024-04-03");
+                var request = new HttpRequestMessage(HttpMethod.Get, ManagementUri + resourceId + "/providers/microsoft.insights/diagnosticSettings?api-version=2021-05-01-preview");
                 await restClient.Credentials.ProcessHttpRequestAsync(request, CancellationToken.None);
                 using (HttpClient httpClient = new HttpClient())
                 {
@@ -131,7 +131,6 @@ namespace WVDAdmin
             }
             catch (Exception exc)
             {
-                App.WvdMainForm.ViewBackGroundProcessesSub(jobId);
                 Log.Error("Can't configure the diagnostic settings: " + exc.Message);
             }
             App.WvdMainForm.ViewBackGroundProcessesSub(jobId);

@@ -1,22 +1,17 @@
-using AutoUpdaterDotNET;
 using Microsoft.Azure.Management.ResourceManager.Fluent;
 using Microsoft.Azure.Management.ResourceManager.Fluent.Authentication;
 using Microsoft.Azure.Management.ResourceManager.Fluent.Core;
-using Microsoft.Azure.Management.ResourceManager.Fluent.Core.RestClient;
-using Microsoft.PowerShell;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Management.Automation;
-using System.Management.Automation.Runspaces;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Windows;
-using WVDAdmin.V2;
 
 namespace WVDAdmin
 {
@@ -24,9 +19,9 @@ namespace WVDAdmin
     {
         // V2 - GET REST
 
-        public static async Task<List<HostPool>> GetRestHostPoolsAsync(string subscription, bool log = true)
+        public static async Task<List<V2.HostPool>> GetRestHostPoolsAsync(string subscription, bool log = true)
         {
-            List<HostPool> hostpools = new List<HostPool>();
+            List<V2.HostPool> hostpools = new List<V2.HostPool>();
             // Lists host pool resource IDs for one subscription through the generic resources
             // endpoint, then reads each pool individually with the newer api-version so the full
             // pool properties are returned.
@@ -35,7 +30,7 @@ namespace WVDAdmin
             {
                 // One request per pool, awaited in turn, so the total time grows with the number
                 // of pools in the subscription.
-                HostPool hostpool = await WorkRestResourceFromRestAsync<HostPool>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + restAzureResource.id + "?api-version=2024-04-03"), null, log);
+                V2.HostPool hostpool = await WorkRestResourceFromRestAsync<V2.HostPool>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + restAzureResource.id + "?api-version=2024-04-03"), null, log);
                 if (log) Log.Info("Working on hostpool " + hostpool.Name);
                 hostpools.Add(hostpool);
             }
@@ -46,9 +41,9 @@ namespace WVDAdmin
         /// Walks every cached subscription in turn and merges the results; returns an empty list
         /// when no subscriptions have been loaded.
         /// </summary>
-        public static List<AppGroup> GetRestAppGroups(bool log = true)
+        public static List<V2.AppGroup> GetRestAppGroups(bool log = true)
         {
-            List<AppGroup> appGroups = new List<AppGroup>();
+            List<V2.AppGroup> appGroups = new List<V2.AppGroup>();
             // Subscriptions are cached elsewhere; when the cache is null nothing is queried at
             // all.
             if (_restAzureSubscriptions != null)
@@ -65,10 +60,10 @@ namespace WVDAdmin
         /// Async form of the merge above; subscriptions are queried one after another, not in
         /// parallel.
         /// </summary>
-        public static async Task<List<AppGroup>> GetRestAppGroupsAsync(bool log = true)
+        public static async Task<List<V2.AppGroup>> GetRestAppGroupsAsync(bool log = true)
         {
 
-            List<AppGroup> appGroups = new List<AppGroup>();
+            List<V2.AppGroup> appGroups = new List<V2.AppGroup>();
 
             if (_restAzureSubscriptions != null)
             {
@@ -82,31 +77,31 @@ namespace WVDAdmin
 
         }
 
-        public static List<AppGroup> GetRestAppGroups(string subscription, bool log = true)
+        public static List<V2.AppGroup> GetRestAppGroups(string subscription, bool log = true)
         {
-            List<AppGroup> hostpools = new List<AppGroup>();
+            List<V2.AppGroup> hostpools = new List<V2.AppGroup>();
             // The resources filter only yields IDs, so each app group is then fetched in full by
             // its ID.
             List<RestAzureResource> restAzureResources = GetListFromRest<RestAzureResource>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + "/subscriptions/" + subscription + "/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/applicationgroups'&api-version=2019-10-01"), log);
             foreach (RestAzureResource restAzureResource in restAzureResources)
             {
-                AppGroup appgroup = WorkRestResourceFromRest<AppGroup>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + restAzureResource.id + "?api-version=2024-04-03"), null, log);
+                V2.AppGroup appgroup = WorkRestResourceFromRest<V2.AppGroup>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + restAzureResource.id + "?api-version=2024-04-03"), null, log);
                 if (log) Log.Info("Working on appgroup " + appgroup.Name);
                 hostpools.Add(appgroup);
             }
             return hostpools;
         }
 
-        public static async Task<List<AppGroup>> GetRestAppGroupsAsync(string subscription, bool log = true)
+        public static async Task<List<V2.AppGroup>> GetRestAppGroupsAsync(string subscription, bool log = true)
         {
 
-            List<AppGroup> appGroups = new List<AppGroup>();
+            List<V2.AppGroup> appGroups = new List<V2.AppGroup>();
             List<RestAzureResource> restAzureResources = await GetListFromRestAsync<RestAzureResource>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + "/subscriptions/" + subscription + "/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/applicationgroups'&api-version=2019-10-01"), log);
             // The list helper returns null on failure, so a failed listing gives an empty result
             // here instead of an exception.
             foreach (RestAzureResource restAzureResource in OrEmptyIfNull(restAzureResources))
             {
-                AppGroup appGroup = await WorkRestResourceFromRestAsync<AppGroup>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + restAzureResource.id + "?api-version=2024-04-03"), null, log);
+                V2.AppGroup appGroup = await WorkRestResourceFromRestAsync<V2.AppGroup>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + restAzureResource.id + "?api-version=2024-04-03"), null, log);
                 if (log) Log.Info("Working on appgroup " + appGroup.Name);
                 appGroups.Add(appGroup);
             }
@@ -115,19 +110,19 @@ namespace WVDAdmin
 
         }
 
-        public static List<SessionHost> GetRestSessionHostsByHostPool(string id, bool log = true)
+        public static List<V2.SessionHost> GetRestSessionHostsByHostPool(string id, bool log = true)
         {
             // The id is a host pool resource ID with a leading slash; the child collection path is
             // appended directly to it. The result is null when the request failed, which the count
             // logging tolerates.
-            List<SessionHost> sessionHosts = GetListFromRest<SessionHost>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/sessionHosts?api-version=2024-04-03"), log);
+            List<V2.SessionHost> sessionHosts = GetListFromRest<V2.SessionHost>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/sessionHosts?api-version=2024-04-03"), log);
             if (log) Log.Info(string.Format("Working on session hosts. Session host count: {0}", sessionHosts?.Count));
             return sessionHosts;
         }
 
-        public static async Task<List<SessionHost>> GetRestSessionHostsByHostPoolAsync(string id, bool log = true)
+        public static async Task<List<V2.SessionHost>> GetRestSessionHostsByHostPoolAsync(string id, bool log = true)
         {
-            List<SessionHost> sessionHosts = await GetListFromRestAsync<SessionHost>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/sessionHosts?api-version=2024-04-03"), log);
+            List<V2.SessionHost> sessionHosts = await GetListFromRestAsync<V2.SessionHost>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/sessionHosts?api-version=2024-04-03"), log);
             if (log) Log.Info(string.Format("Working on session hosts. Session host count: {0}", sessionHosts?.Count));
             return sessionHosts;
         }
@@ -136,37 +131,37 @@ namespace WVDAdmin
         /// Reads the apps found on the session hosts' start menus for the app group, which is
         /// different from the published applications list below.
         /// </summary>
-        public static async Task<List<App>> GetRestAppsByAppGroupFromStartMenuAsync(string id, bool log = true)
+        public static async Task<List<V2.App>> GetRestAppsByAppGroupFromStartMenuAsync(string id, bool log = true)
         {
-            List<App> apps = await GetListFromRestAsync<App>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/startMenuItems?api-version=2024-04-03"), log);
+            List<V2.App> apps = await GetListFromRestAsync<V2.App>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/startMenuItems?api-version=2024-04-03"), log);
             if (log) Log.Info(string.Format("Getting apps from start menu. App count: {0}", apps?.Count));
             return apps;
         }
 
-        public static List<App> GetRestAppsByAppGroup(string id, bool log = true)
+        public static List<V2.App> GetRestAppsByAppGroup(string id, bool log = true)
         {
-            List<App> apps = GetListFromRest<App>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/applications?api-version=2024-04-03"), log);
+            List<V2.App> apps = GetListFromRest<V2.App>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/applications?api-version=2024-04-03"), log);
             if (log) Log.Info(string.Format("Working on app group. App count: {0}", apps?.Count));
             return apps;
         }
 
-        public static async Task<List<App>> GetRestAppsByAppGroupAsync(string id, bool log = true)
+        public static async Task<List<V2.App>> GetRestAppsByAppGroupAsync(string id, bool log = true)
         {
-            List<App> apps = await GetListFromRestAsync<App>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/applications?api-version=2024-04-03"), log);
+            List<V2.App> apps = await GetListFromRestAsync<V2.App>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/applications?api-version=2024-04-03"), log);
             if (log) Log.Info(string.Format("Working on app group. App count: {0}", apps?.Count));
             return apps;
         }
 
-        public static List<Desktop> GetRestDesktopsByAppGroup(string id, bool log = true)
+        public static List<V2.Desktop> GetRestDesktopsByAppGroup(string id, bool log = true)
         {
-            List<Desktop> apps = GetListFromRest<Desktop>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/desktops?api-version=2024-04-03"), log);
+            List<V2.Desktop> apps = GetListFromRest<V2.Desktop>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/desktops?api-version=2024-04-03"), log);
             if (log) Log.Info(string.Format("Working on app group. Desktop count: {0}", apps?.Count));
             return apps;
         }
 
-        public static async Task<List<Desktop>> GetRestDesktopsByAppGroupAsync(string id, bool log = true)
+        public static async Task<List<V2.Desktop>> GetRestDesktopsByAppGroupAsync(string id, bool log = true)
         {
-            List<Desktop> apps = await GetListFromRestAsync<Desktop>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/desktops?api-version=2024-04-03"), log);
+            List<V2.Desktop> apps = await GetListFromRestAsync<V2.Desktop>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/desktops?api-version=2024-04-03"), log);
             if (log) Log.Info(string.Format("Working on app group. Desktop count: {0}", apps?.Count));
             return apps;
         }
@@ -175,92 +170,92 @@ namespace WVDAdmin
         /// The same endpoint shape works for both a host pool ID and a single session host ID, so
         /// the caller decides the scope by which ID it passes.
         /// </summary>
-        public static List<UserSession> GetRestUserSessionsBySessionHostOrHostPool(string id, bool log = true)
+        public static List<V2.UserSession> GetRestUserSessionsBySessionHostOrHostPool(string id, bool log = true)
         {
-            List<UserSession> userSessions = GetListFromRest<UserSession>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/userSessions?api-version=2024-04-03"), log);
+            List<V2.UserSession> userSessions = GetListFromRest<V2.UserSession>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/userSessions?api-version=2024-04-03"), log);
             if (log) Log.Info(string.Format("Working on session host. Session count: {0}", userSessions?.Count));
             return userSessions;
         }
 
-        public static async Task<List<UserSession>> GetRestUserSessionsBySessionHostOrHostPoolAsync(string id, bool log = true)
+        public static async Task<List<V2.UserSession>> GetRestUserSessionsBySessionHostOrHostPoolAsync(string id, bool log = true)
         {
-            List<UserSession> userSessions = await GetListFromRestAsync<UserSession>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/userSessions?api-version=2024-04-03"), log);
+            List<V2.UserSession> userSessions = await GetListFromRestAsync<V2.UserSession>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + id + "/userSessions?api-version=2024-04-03"), log);
             if (log) Log.Info(string.Format("Working on session host. Session count: {0}", userSessions?.Count));
             return userSessions;
         }
 
-        public static async Task<UserMessage> SendRestUserMessageAsync(UserMessage userMessage, bool log = true)
+        public static async Task<V2.UserMessage> SendRestUserMessageAsync(V2.UserMessage userMessage, bool log = true)
         {
             // The message is posted to the session resource named by its own Id, with the message
             // object itself as the request body.
-            return await WorkRestResourceFromRestAsync<UserMessage>(new HttpRequestMessage(HttpMethod.Post, ManagementUri + userMessage.Id + "/sendMessage?api-version=2024-04-03"), userMessage, log);
+            return await WorkRestResourceFromRestAsync<V2.UserMessage>(new HttpRequestMessage(HttpMethod.Post, ManagementUri + userMessage.Id + "/sendMessage?api-version=2024-04-03"), userMessage, log);
         }
 
-        public static async Task<UserSession> DisconnectRestUserSessionAsync(string id, bool log = true)
+        public static async Task<V2.UserSession> DisconnectRestUserSessionAsync(string id, bool log = true)
         {
-            return await WorkRestResourceFromRestAsync<UserSession>(new HttpRequestMessage(HttpMethod.Post, ManagementUri + id + "/disconnect?api-version=2024-04-03"), null, log);
+            return await WorkRestResourceFromRestAsync<V2.UserSession>(new HttpRequestMessage(HttpMethod.Post, ManagementUri + id + "/disconnect?api-version=2024-04-03"), null, log);
         }
 
-        public static async Task<UserSession> LogoffRestUserSessionAsync(string id, bool log = true)
+        public static async Task<V2.UserSession> LogoffRestUserSessionAsync(string id, bool log = true)
         {
             // Logoff is a DELETE on the user session with Force=True, so the session is ended even
             // if the user has work open.
-            return await WorkRestResourceFromRestAsync<UserSession>(new HttpRequestMessage(HttpMethod.Delete, ManagementUri + id + "?api-version=2024-04-03&Force=True"), null, log);
+            return await WorkRestResourceFromRestAsync<V2.UserSession>(new HttpRequestMessage(HttpMethod.Delete, ManagementUri + id + "?api-version=2024-04-03&Force=True"), null, log);
         }
 
-        public static Workspace PutRestWorkspace(Workspace workspace, bool log = true)
+        public static V2.Workspace PutRestWorkspace(V2.Workspace workspace, bool log = true)
         {
             if (log) Log.Info("Working on workspace " + workspace?.Name);
-            return WorkRestResourceFromRest<Workspace>(new HttpRequestMessage(HttpMethod.Put, ManagementUri + workspace.Id + "?api-version=2024-04-03"), workspace, log);
+            return WorkRestResourceFromRest<V2.Workspace>(new HttpRequestMessage(HttpMethod.Put, ManagementUri + workspace.Id + "?api-version=2024-04-03"), workspace, log);
         }
 
-        public static RegistrationInfo PostRestRegistrationTokenNew(HostPool hostPool, bool log = true)
+        public static V2.RegistrationInfo PostRestRegistrationTokenNew(V2.HostPool hostPool, bool log = true)
         {
             if (log) Log.Info("Working on hostPool " + hostPool?.Name);
             // The ID is trimmed of leading slashes and given exactly one, so IDs stored with or
             // without a leading slash give the same address.
-            return WorkRestResourceFromRest<RegistrationInfo>(new HttpRequestMessage(HttpMethod.Post, ManagementUri + "/" + hostPool.Id.TrimStart('/') + "/retrieveRegistrationToken?api-version=2024-04-03"), null, log);
+            return WorkRestResourceFromRest<V2.RegistrationInfo>(new HttpRequestMessage(HttpMethod.Post, ManagementUri + "/" + hostPool.Id.TrimStart('/') + "/retrieveRegistrationToken?api-version=2024-04-03"), null, log);
         }
 
-        public static HostPool PutRestHostPool(HostPool hostPool, bool log = true)
+        public static V2.HostPool PutRestHostPool(V2.HostPool hostPool, bool log = true)
         {
             if (log) Log.Info("Working on host pool " + hostPool?.Name);
-            return WorkRestResourceFromRest<HostPool>(new HttpRequestMessage(HttpMethod.Put, ManagementUri + hostPool.Id + "?api-version=2024-04-03"), hostPool, log);
+            return WorkRestResourceFromRest<V2.HostPool>(new HttpRequestMessage(HttpMethod.Put, ManagementUri + hostPool.Id + "?api-version=2024-04-03"), hostPool, log);
         }
 
-        public static HostPool PatchRestHostPool(HostPool hostPool, bool log = true)
+        public static V2.HostPool PatchRestHostPool(V2.HostPool hostPool, bool log = true)
         {
             if (log) Log.Info("Working on host pool " + hostPool?.Name);
             // PATCH sends only the fields set on the object, while PutRestHostPool replaces the
             // whole pool.
-            return WorkRestResourceFromRest<HostPool>(new HttpRequestMessage(new HttpMethod("PATCH"), ManagementUri + hostPool.Id + "?api-version=2024-04-03"), hostPool, log);
+            return WorkRestResourceFromRest<V2.HostPool>(new HttpRequestMessage(new HttpMethod("PATCH"), ManagementUri + hostPool.Id + "?api-version=2024-04-03"), hostPool, log);
         }
 
-        public static SessionHost PutRestSessionHost(SessionHost sessionHost, bool log = true)
+        public static V2.SessionHost PutRestSessionHost(V2.SessionHost sessionHost, bool log = true)
         {
             if (log) Log.Info("Working on session host " + sessionHost?.Name);
             // Despite the Put name this sends a PATCH with Force=True.
-            return WorkRestResourceFromRest<SessionHost>(new HttpRequestMessage(new HttpMethod("PATCH"), ManagementUri + sessionHost.Id + "?api-version=2024-04-03&Force=True"), sessionHost, log);
+            return WorkRestResourceFromRest<V2.SessionHost>(new HttpRequestMessage(new HttpMethod("PATCH"), ManagementUri + sessionHost.Id + "?api-version=2024-04-03&Force=True"), sessionHost, log);
         }
 
-        public static async Task<SessionHost> PutRestSessionHostAsync(SessionHost sessionHost, bool log = true)
+        public static async Task<V2.SessionHost> PutRestSessionHostAsync(V2.SessionHost sessionHost, bool log = true)
         {
             if (log) Log.Info("Working on session host " + sessionHost?.Name);
-            return await WorkRestResourceFromRestAsync<SessionHost>(new HttpRequestMessage(new HttpMethod("PATCH"), ManagementUri + sessionHost.Id + "?api-version=2024-04-03&Force=True"), sessionHost, log);
+            return await WorkRestResourceFromRestAsync<V2.SessionHost>(new HttpRequestMessage(new HttpMethod("PATCH"), ManagementUri + sessionHost.Id + "?api-version=2024-04-03&Force=True"), sessionHost, log);
         }
 
-        public static AppGroup PutRestAppGroup(AppGroup appGroup, bool log = true)
+        public static V2.AppGroup PutRestAppGroup(V2.AppGroup appGroup, bool log = true)
         {
             if (log) Log.Info("Working on app group " + appGroup?.Name);
-            return WorkRestResourceFromRest<AppGroup>(new HttpRequestMessage(HttpMethod.Put, ManagementUri + appGroup.Id + "?api-version=2024-04-03"), appGroup, log);
+            return WorkRestResourceFromRest<V2.AppGroup>(new HttpRequestMessage(HttpMethod.Put, ManagementUri + appGroup.Id + "?api-version=2024-04-03"), appGroup, log);
         }
 
-        public static Desktop PutRestDesktop(Desktop desktop, bool log = true)
+        public static V2.Desktop PutRestDesktop(V2.Desktop desktop, bool log = true)
         {
             if (log) Log.Info("Working on app " + desktop?.Name);
             // Logging of the inner call is turned off, so failures of the patch itself are not
             // logged here.
-            Desktop desktopPatched = WorkRestResourceFromRest<Desktop>(new HttpRequestMessage(new HttpMethod("PATCH"), ManagementUri + desktop.Id + "?api-version=2024-04-03"), desktop, false);
+            V2.Desktop desktopPatched = WorkRestResourceFromRest<V2.Desktop>(new HttpRequestMessage(new HttpMethod("PATCH"), ManagementUri + desktop.Id + "?api-version=2024-04-03"), desktop, false);
 
             // this is a workaround for a bug in the REST api with hidden apps
             if (desktopPatched.Id == null)
@@ -272,10 +267,10 @@ namespace WVDAdmin
             return desktopPatched;
         }
 
-        public static App PutRestApp(App app, bool log = true)
+        public static V2.App PutRestApp(V2.App app, bool log = true)
         {
             if (log) Log.Info("Working on app " + app?.Name);
-            App appPut = WorkRestResourceFromRest<App>(new HttpRequestMessage(HttpMethod.Put, ManagementUri + app.Id + "?api-version=2024-04-03"), app, false);
+            V2.App appPut = WorkRestResourceFromRest<V2.App>(new HttpRequestMessage(HttpMethod.Put, ManagementUri + app.Id + "?api-version=2024-04-03"), app, false);
             // this is a workaround for a bug in the REST api with hidden apps
             if (appPut.Id == null)
             {
@@ -285,7 +280,7 @@ namespace WVDAdmin
             return appPut;
         }
 
-        public static bool RemoveRestHostPool(HostPool hostPool, bool log = true)
+        public static bool RemoveRestHostPool(V2.HostPool hostPool, bool log = true)
         {
             if (log) Log.Info("Removing host pool " + hostPool?.Name);
             // Returns whatever the shared helper yields for a bool result; the pool's child
@@ -293,70 +288,70 @@ namespace WVDAdmin
             return WorkRestResourceFromRest<bool>(new HttpRequestMessage(HttpMethod.Delete, ManagementUri + hostPool.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static bool RemoveRestWorkspace(Workspace workspace, bool log = true)
+        public static bool RemoveRestWorkspace(V2.Workspace workspace, bool log = true)
         {
             if (log) Log.Info("Removing workspace " + workspace?.Name);
             return WorkRestResourceFromRest<bool>(new HttpRequestMessage(HttpMethod.Delete, ManagementUri + workspace.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static bool RemoveRestSessionHost(SessionHost sessionHost, bool log = true)
+        public static bool RemoveRestSessionHost(V2.SessionHost sessionHost, bool log = true)
         {
             if (log) Log.Info("Removing session host " + sessionHost?.Name);
             return WorkRestResourceFromRest<bool>(new HttpRequestMessage(HttpMethod.Delete, ManagementUri + sessionHost.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static async Task<bool> RemoveRestSessionHostAsync(SessionHost sessionHost, bool log = true)
+        public static async Task<bool> RemoveRestSessionHostAsync(V2.SessionHost sessionHost, bool log = true)
         {
             if (log) Log.Info("Removing session host " + sessionHost?.Name);
             return await WorkRestResourceFromRestAsync<bool>(new HttpRequestMessage(HttpMethod.Delete, ManagementUri + sessionHost.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static bool RemoveRestAppGroup(AppGroup appGroup, bool log = true)
+        public static bool RemoveRestAppGroup(V2.AppGroup appGroup, bool log = true)
         {
             if (log) Log.Info("Removing app group " + appGroup?.Name);
             return WorkRestResourceFromRest<bool>(new HttpRequestMessage(HttpMethod.Delete, ManagementUri + appGroup.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static bool RemoveRestApp(App app, bool log = true)
+        public static bool RemoveRestApp(V2.App app, bool log = true)
         {
             if (log) Log.Info("Removing app " + app?.Name);
             return WorkRestResourceFromRest<bool>(new HttpRequestMessage(HttpMethod.Delete, ManagementUri + app.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static bool RemoveRestDesktop(Desktop desktop, bool log = true)
+        public static bool RemoveRestDesktop(V2.Desktop desktop, bool log = true)
         {
             if (log) Log.Info("Removing desktop " + desktop?.Name);
             return WorkRestResourceFromRest<bool>(new HttpRequestMessage(HttpMethod.Delete, ManagementUri + desktop.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static HostPool GetRestHostPool(HostPool hostPool, bool log = true)
+        public static V2.HostPool GetRestHostPool(V2.HostPool hostPool, bool log = true)
         {
             if (log) Log.Info("Reading host pool " + hostPool?.Name);
-            return WorkRestResourceFromRest<HostPool>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + hostPool.Id + "?api-version=2024-04-03"), null, log);
+            return WorkRestResourceFromRest<V2.HostPool>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + hostPool.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static Workspace GetRestWorkspace(Workspace workspace, bool log = true)
+        public static V2.Workspace GetRestWorkspace(V2.Workspace workspace, bool log = true)
         {
             if (log) Log.Info("Reading workspace " + workspace?.Name);
-            return WorkRestResourceFromRest<Workspace>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + workspace.Id + "?api-version=2024-04-03"), null, log);
+            return WorkRestResourceFromRest<V2.Workspace>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + workspace.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static SessionHost GetRestSessionHost(SessionHost sessionHost, bool log = true)
+        public static V2.SessionHost GetRestSessionHost(V2.SessionHost sessionHost, bool log = true)
         {
             if (log) Log.Info("Reading session host " + sessionHost?.Name);
-            return WorkRestResourceFromRest<SessionHost>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + sessionHost.Id + "?api-version=2024-04-03"), null, log);
+            return WorkRestResourceFromRest<V2.SessionHost>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + sessionHost.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static AppGroup GetRestAppGroup(AppGroup appGroup, bool log = true)
+        public static V2.AppGroup GetRestAppGroup(V2.AppGroup appGroup, bool log = true)
         {
             if (log) Log.Info("Reading app group " + appGroup?.Name);
-            return WorkRestResourceFromRest<AppGroup>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + appGroup.Id + "?api-version=2024-04-03"), null, log);
+            return WorkRestResourceFromRest<V2.AppGroup>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + appGroup.Id + "?api-version=2024-04-03"), null, log);
         }
 
-        public static App GetRestApp(App app, bool log = true)
+        public static V2.App GetRestApp(V2.App app, bool log = true)
         {
             if (log) Log.Info("Reading app " + app?.Name);
-            return WorkRestResourceFromRest<App>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + app.Id + "?api-version=2024-04-03"), null, log);
+            return WorkRestResourceFromRest<V2.App>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + app.Id + "?api-version=2024-04-03"), null, log);
         }
 
         public static void GetRestClient()
@@ -420,6 +415,7 @@ namespace WVDAdmin
                         if (res?.value == null)
                         {
                             Log.Error("Cannot authenticate. Check the service principal configuration");
+                            mouseDonut.Off(log);
                             return new List<T>();
                         }
 
@@ -450,7 +446,7 @@ namespace WVDAdmin
 
                 // Every collected item is re-serialized with ToString and parsed again as T so the
                 // enum fallbacks above apply to each item.
-                return valueObject.value.Select(item => JsonConvert.DeserializeObject<T>(item.ToString(), settings)).ToList();
+                return valueObject.value.Select(item => JsonConvert.DeserializeObject<T>(((object)item).ToString(), settings)).ToList();
             }
             catch (Exception e)
             {
@@ -512,7 +508,7 @@ namespace WVDAdmin
                 settings.Converters.Add(new StringEnumFailureConverter<V2.CommandLineSetting>() { DefaultValue = V2.CommandLineSetting.Allow });
                 settings.Converters.Add(new StringEnumFailureConverter<V2.SessionState>() { DefaultValue = V2.SessionState.Unknown });
 
-                return valueObject.value.Select(item => JsonConvert.DeserializeObject<T>(item.ToString(), settings)).ToList();
+                return valueObject.value.Select(item => JsonConvert.DeserializeObject<T>(((object)item).ToString(), settings)).ToList();
             }
             catch (Exception e)
             {

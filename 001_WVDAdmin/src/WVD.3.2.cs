@@ -110,7 +110,7 @@ namespace WVDAdmin
         public static string GetSubscriptionFromResourceId(string resourceId)
         {
             string[] parts = resourceId.Split('/');
-            if (parts.Length > 4 && parts[3].ToLower() != "xxxxxx")
+            if (parts.Length > 4 && parts[2].ToLower() != "xxxxxx")
                 return parts[2];
             return null;
         }
@@ -139,7 +139,7 @@ namespace WVDAdmin
         {
             string[] parts = resourceId.Split('/');
             // The resource group sits at index 4 and is returned upper-cased.
-            if (parts.Length > 4 && parts[3].ToLower() != "xxxxxx")
+            if (parts.Length > 4 && parts[4].ToLower() != "xxxxxx")
                 return parts[4].ToUpper();
             return null;
         }

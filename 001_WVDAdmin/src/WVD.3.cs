@@ -1,4 +1,3 @@
-using AutoUpdaterDotNET;
 using Azure.Core;
 using Azure.Identity;
 using Azure.ResourceManager;
@@ -42,7 +41,7 @@ namespace WVDAdmin
         /// set), stores the exception in _lastException and returns new T(), or false when T is
         /// bool. An empty result can therefore mean failure; check _lastException to tell.
         /// </summary>
-        private static T WorkRestResourceFromRest<T>(HttpRequestMessage httpRequestMessage, object obj, bool log = true) where T : new()
+        private static T WorkRestResourceFromRest<T>(HttpRequestMessage httpRequestMessage, object obj = null, bool log = true) where T : new()
         {
             new MainWindow.MouseDonut().On(log);
             try
@@ -62,9 +61,6 @@ namespace WVDAdmin
 
                 var response = httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, CancellationToken.None).GetAwaiter().GetResult();
                 var content = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-                // The busy indicator is switched off before the status check, so it is also off
-                // when the non-success path throws below.
-                new MainWindow.MouseDonut().Off(log);
 
                 // A non-success status is turned into an exception so that it takes the same
                 // logging and default-value path as transport errors. The status and body go into
@@ -104,7 +100,6 @@ namespace WVDAdmin
             }
             catch (Exception ex)
             {
-                new MainWindow.MouseDonut().Off(log);
                 if (log)
                     Log.Error("Error while reading data directly from the Azure REST-API\n " + ex.Message);
                 _lastException = ex;
@@ -114,13 +109,17 @@ namespace WVDAdmin
 
                 return new T();
             }
+            finally
+            {
+                new MainWindow.MouseDonut().Off(log);
+            }
         }
 
         /// <summary>
         /// Async twin of WorkRestResourceFromRest with the same contract. Keep the two in step when
         /// changing either.
         /// </summary>
-        private static async Task<T> WorkRestResourceFromRestAsync<T>(HttpRequestMessage httpRequestMessage, object obj, bool log = true) where T : new()
+        private static async Task<T> WorkRestResourceFromRestAsync<T>(HttpRequestMessage httpRequestMessage, object obj = null, bool log = true) where T : new()
         {
             new MainWindow.MouseDonut().On(log);
             try
@@ -137,7 +136,6 @@ namespace WVDAdmin
                 // Only the headers are awaited here. The body is read separately on the next line.
                 var response = await httpClient.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead, CancellationToken.None);
                 var content = await response.Content.ReadAsStringAsync();
-                new MainWindow.MouseDonut().Off(log);
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -173,13 +171,16 @@ namespace WVDAdmin
             }
             catch (Exception ex)
             {
-                new MainWindow.MouseDonut().Off(log);
                 if (log)
                     Log.Error("Error while reading data directly from the Azure REST-API\n " + ex.Message);
                 _lastException = ex;
                 if (typeof(T) == typeof(bool))
                     return (T)Convert.ChangeType(false, typeof(T));
                 return new T();
+            }
+            finally
+            {
+                new MainWindow.MouseDonut().Off(log);
             }
         }
         #endregion
@@ -212,20 +213,20 @@ namespace WVDAdmin
         /// </summary>
         public static string GetResourceGroupPathFromResourceId(string id)
         {
-            return "/subscriptions/" + Helpers.Helper.GetPartOfId(id, 2) + "/resourcegroups/" + Helpers.Helper.GetPartOfId(id, 4);
+            return "/subscriptions/" + Helper.GetPartOfId(id, 2) + "/resourcegroups/" + Helper.GetPartOfId(id, 4);
         }
 
         public static string GetHostPoolPathFromResourceId(string id)
         {
             // Segment 8 is the resource name, so this expects an ID whose provider type sits at 7.
             // Only the name is carried over; the type is always hostpools.
-            return "/subscriptions/" + Helpers.Helper.GetPartOfId(id, 2) + "/resourceGroups/" + Helpers.Helper.GetPartOfId(id, 4) + "/providers/Microsoft.DesktopVirtualization/hostpools/" + Helpers.Helper.GetPartOfId(id, 8);
+            return "/subscriptions/" + Helper.GetPartOfId(id, 2) + "/resourceGroups/" + Helper.GetPartOfId(id, 4) + "/providers/Microsoft.DesktopVirtualization/hostpools/" + Helper.GetPartOfId(id, 8);
         }
 
         public static string GetAppGroupPathFromResourceId(string id)
         {
             // The same as the host pool path, but the type is always applicationgroups.
-            return "/subscriptions/" + Helpers.Helper.GetPartOfId(id, 2) + "/resourceGroups/" + Helpers.Helper.GetPartOfId(id, 4) + "/providers/Microsoft.DesktopVirtualization/applicationgroups/" + Helpers.Helper.GetPartOfId(id, 8);
+            return "/subscriptions/" + Helper.GetPartOfId(id, 2) + "/resourceGroups/" + Helper.GetPartOfId(id, 4) + "/providers/Microsoft.DesktopVirtualization/applicationgroups/" + Helper.GetPartOfId(id, 8);
         }
 
         public static string GetSubscriptionNameFromResourceId(string id)

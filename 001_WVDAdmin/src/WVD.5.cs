@@ -28,7 +28,6 @@ using Microsoft.Azure.Management.KeyVault.Fluent;
 using Microsoft.Azure.Management.KeyVault.Fluent.Models;
 using Microsoft.Rest.Azure;
 using System.Management.Automation;
-using System.Management.Automation.Runspaces;
 using System.Net.Http.Headers;
 using System.Net.Http;
 
@@ -50,6 +49,7 @@ public partial class WVD
             var subs = await subsTask;
             // This is a one time call. We assume any location is available through all subscriptions.
             MainWindow.DataContextBinding.Locations = subs.FirstOrDefault()?.ListLocations().ToList();
+            MainWindow.DataContextBinding.Wvd2Locations = MainWindow.DataContextBinding.Locations?.Select(n => new Tuple<string, string>(n.Name, n.DisplayName)).ToList();
             foreach (ISubscription sub in subs) {
                 Log.Info("Reading subscription " + sub.DisplayName + " (" + sub.SubscriptionId + ")");
                 // Each subscription needs its own authenticated object; the list calls below only

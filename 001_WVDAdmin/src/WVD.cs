@@ -70,10 +70,9 @@ namespace WVDAdmin
                 AddOrUpdateTreeViewNode(v2Workspaces, wssub);
             }
 
-            // Sessions are grouped by HostPoolId, but the lookup below matches the group key
-            // against each host's SessionHostId. So a host only gets session children when those
-            // two values are equal; otherwise sessions is null and the host shows none.
-            var groupedUserSessions = Wvd2.UserSessions.GroupBy(x => x.Properties.HostPoolId).OrderBy(x => x.Key).ToList();
+            // Sessions are grouped by the SessionHostId of the host they run on; the lookup below
+            // matches the group key against each host's SessionHostId.
+            var groupedUserSessions = Wvd2.UserSessions.GroupBy(x => x.SessionHostId).OrderBy(x => x.Key).ToList();
             foreach (var hps in Wvd2.HostPools.GroupBy(x => x.Subscription).OrderBy(x => x.Key))
             {
                 var hpssub = GetSubTreeViewItemById(v2HostPools.Items, "V2HostpoolSub" + hps.Key) ?? NewTreeView("V2HostpoolSub" + hps.Key, hps.Key, "Subscription.png", "V2HostPoolsSub");
@@ -88,7 +87,7 @@ namespace WVDAdmin
                     // refresh the already-attached node instead of adding it twice.
                     AddOrUpdateTreeViewNode(hp_hostpool, hp_sessionhosts);
 
-                    foreach (var sh in Wvd2.SessionHosts.Where(x => x.Properties.HostPoolId == hp.Id).OrderBy(x => x.Properties.Fqdn))
+                    foreach (var sh in Wvd2.SessionHosts.Where(x => x.HostPoolId == hp.HostPoolId).OrderBy(x => x.Fqdn))
                     {
                         // Fallback icon. The default branch always overwrites it, so every status
                         // outside Available, Shutdown and Unavailable shows the failed icon.
@@ -115,10 +114,9 @@ namespace WVDAdmin
 
                         if (showUserSessions)
                         {
-                            // The group key here is the session's HostPoolId (see above), so this
-                            // is a linear scan over per-pool groups, repeated once for each
+                            // A linear scan over the per-host groups, repeated once for each
                             // session host.
-                            var sessions = groupedUserSessions.FirstOrDefault(x => x.Key == sh.Properties.SessionHostId);
+                            var sessions = groupedUserSessions.FirstOrDefault(x => x.Key == sh.SessionHostId);
                             if (sessions != null)
                             {
                                 foreach (var session in sessions)
@@ -136,7 +134,7 @@ namespace WVDAdmin
                     {
                         var ag_appGroup = GetSubTreeViewItemById(hp_appBaseDeployment.Items, ag.Id) ?? NewTreeView(ag.Id, ag.Name, "AppGroup-V2.png", "V2AppGroup");
 
-                        foreach (var ag_app in Wvd2.Apps.Where(x => x.Properties.AppGroupArmPath == ag.Id).OrderBy(x => x.Properties.FriendlyName))
+                        foreach (var ag_app in Wvd2.Apps.Where(x => x.AppGroupId == ag.AppGroupId).OrderBy(x => x.Properties.FriendlyName))
                         {
                             // App and desktop nodes are always created fresh, unlike the other
                             // nodes. Deduplicating them depends on AddOrUpdateTreeViewNode
@@ -145,7 +143,7 @@ namespace WVDAdmin
                             AddOrUpdateTreeViewNode(ag_appGroup, ag_dep);
                         }
 
-                        foreach (var ag_desktop in Wvd2.Desktops.Where(x => x.Properties.AppGroupArmPath == ag.Id).OrderBy(x => x.Properties.FriendlyName))
+                        foreach (var ag_desktop in Wvd2.Desktops.Where(x => x.AppGroupId == ag.AppGroupId).OrderBy(x => x.Properties.FriendlyName))
                         {
                             var ag_dep = NewTreeView(ag_desktop.Id.ToString(), ag_desktop.Name, ag_desktop.BitmapImage, "V2Desktop");
                             AddOrUpdateTreeViewNode(ag_appGroup, ag_dep);
@@ -243,8 +241,8 @@ namespace WVDAdmin
             // waiting, so all pools are queried concurrently.
             foreach (var hp in OrEmptyIfNull(hostPools))
             {
-                sessionHostsTask.Add(GetRestSessionHostsByHostPoolAsync(hostpoolarmpath: hp.Id, log: true));
-                userSessionsTask.Add(GetRestUserSessionsBySessionHostOrHostPoolAsync(sessionhostOrHostpoolArmpath: hp.Id, log: false));
+                sessionHostsTask.Add(GetRestSessionHostsByHostPoolAsync(id: hp.Id, log: true));
+                userSessionsTask.Add(GetRestUserSessionsBySessionHostOrHostPoolAsync(id: hp.Id, log: false));
             }
 
             appGroups = await appGroupsTask;
@@ -256,8 +254,8 @@ namespace WVDAdmin
             List<Task<List<WVD.V2.Desktop>>> desktopTasks = new List<Task<List<V2.Desktop>>>();
             foreach (var ag in OrEmptyIfNull(appGroups))
             {
-                appTasks.Add(GetRestAppsByAppGroupAsync(appgrouparmpath: ag.Id, log: false));
-                desktopTasks.Add(GetRestDesktopsByAppGroupAsync(appgrouparmpath: ag.Id, log: false));
+                appTasks.Add(GetRestAppsByAppGroupAsync(id: ag.Id, log: false));
+                desktopTasks.Add(GetRestDesktopsByAppGroupAsync(id: ag.Id, log: false));
             }
 
             foreach (var task in appTasks)
@@ -319,7 +317,7 @@ namespace WVDAdmin
 
             foreach (var hp in Wvd2.HostPools)
             {
-                userSessionsTask.Add(GetRestUserSessionsBySessionHostOrHostPoolAsync(sessionhostOrHostpoolArmpath: hp.Id, log: false));
+                userSessionsTask.Add(GetRestUserSessionsBySessionHostOrHostPoolAsync(id: hp.Id, log: false));
             }
 
             foreach (var task in userSessionsTask)
