@@ -418,9 +418,9 @@ namespace WVDAdmin
                 // This call isn't awaited, so the handler returns before the update finishes. The
                 // catch only covers failures that happen before the call starts.
                 WVD.UpdateVmScaleSetAsync(DataContextBinding.UpdateScaleSet.Name, DataContextBinding.UpdateScaleSet.Id,
-                    DataContextBinding.Rollout.LocalAdminName, DataContextBinding.Rollout.LocalAdminPassword,
-                    DataContextBinding.Rollout.DomainJoinUserName, DataContextBinding.Rollout.DomainJoinUserPassword,
-                    DataContextBinding.Rollout.DomainJoinOu, DataContextBinding.Rollout.DomainFqdn, joinDetails);
+                    DataContextBinding.UpdateScaleSet.LocalAdminName, DataContextBinding.UpdateScaleSet.LocalAdminPassword,
+                    DataContextBinding.UpdateScaleSet.DomainJoinUserName, DataContextBinding.UpdateScaleSet.DomainJoinUserPassword,
+                    DataContextBinding.UpdateScaleSet.DomainJoinOu, DataContextBinding.UpdateScaleSet.DomainFqdn, joinDetails);
             }
             catch (Exception)
             {
