@@ -23,7 +23,6 @@ namespace WVDAdmin
         private const string ApiManagement = "2019-10-01";
         private const string ApiWvd = "2024-04-03";
         private static Exception _lastException;
-        public static MainWindow UI;
         private const string RessourceUriWvdClassic = "https://mrs-prod.ame.gbl/mrs-RDInfra-prod";
         public const int MaxParTasks = 10;
         public const int RdsApiPageSize = 1000;
