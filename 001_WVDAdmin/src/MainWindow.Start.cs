@@ -54,11 +54,15 @@ namespace WVDAdmin
             }
             DataContext = DataContextBinding;
 
-            ReadConfiguration();
-            // In multi-tenant mode the first saved tenant is opened.
+            // In multi-tenant mode the first saved tenant is opened, which reads its configuration;
+            // otherwise the program's own key is read.
             if (DataContextBinding.AadTenantList.Count > 0)
             {
                 InitializeWvdAdminLogic(DataContextBinding.AadTenantList[0].Item2);
+            }
+            else
+            {
+                ReadConfiguration();
             }
         }
 
