@@ -200,6 +200,8 @@ namespace WVDAdmin
             var dlg = new CustomLogAnalytics();
             dlg.ShowDialog();
             var ret = dlg.ReturnOk;
+            if (ret)
+                DataContextBinding.Rollout.LogAnalyticsCustomSetting01 = dlg.LicenseKey;
         }
 
         private void DgHostsV2_CopyingRowClipboardContent(object sender, DataGridRowClipboardEventArgs e)

@@ -161,7 +161,7 @@ namespace WVDAdmin
             DataContextBinding.Rollout.VmSizes = typeof(VirtualMachineSizeTypes).GetTypeInfo().DeclaredFields;
 
             // populate all VmScaleSetSizes
-            DataContextBinding.Rollout.VmScaleSetSizes = typeof(VirtualMachineScaleSetSkuTypes).GetTypeInfo().DeclaredFields.Where(n => n.Name.Contains("__"));
+            DataContextBinding.Rollout.VmScaleSetSizes = typeof(VirtualMachineScaleSetSkuTypes).GetTypeInfo().DeclaredFields.Where(n => n.Name.Contains("Standard"));
 
             // Refresh once so the lists are bound before the defaults are applied.
             DataContextBinding.PropertiesChanged();

@@ -585,6 +585,7 @@ namespace WVDAdmin
         private void OpenTagTab(object sender, RoutedEventArgs e)
         {
             DataContextBinding.DeploymentTags.ReadFromRegistry();
+            DataContextBinding.PropertiesChanged();
 
             TabTags.Visibility = Visibility.Visible;
             TabTags.IsSelected = true;
