@@ -1,9 +1,11 @@
-# Image processing run through Run Command: Generalize (capture and snapshot rollout), RenameComputer and JoinDomain (rollout).
+# Image processing run through Run Command or the script extension: Generalize (capture and snapshot rollout), RenameComputer and JoinDomain (rollout and scale sets).
 param(
     [string]$Mode,
     [string]$LocalAdminName,
     [string]$LocalAdminPassword,
     [string]$ComputerNewname,
+    [string]$DomainJoinUserName,
+    [string]$DomainJoinUserPassword,
     [string]$DomainJoinUserName64,
     [string]$DomainJoinUserPassword64,
     [string]$DomainJoinOU,
@@ -18,6 +20,11 @@ param(
 function FromBase64([string]$s) { [Text.Encoding]::UTF8.GetString([Convert]::FromBase64String($s)) }
 
 if ($Mode -eq "Generalize") {
+    # New scale-set instances run this script from the image's PostCustomizing folder: leave it there, with the agent installers that came beside it.
+    $root = "C:\SYDELIX-WVD-PostCustomizing"
+    New-Item -Path $root -ItemType Directory -Force | Out-Null
+    Copy-Item -Path $PSCommandPath -Destination "$root\SYDELIX-WVD-Image-Processing.ps1" -Force
+    Get-ChildItem -Path $PSScriptRoot -Filter "Microsoft.RDInfra.*.msi" | Copy-Item -Destination $root -Force
     # Sysprep stops on the answer file Azure left from provisioning.
     Remove-Item "$env:windir\Panther" -Recurse -Force -ErrorAction SilentlyContinue
     $sysprepArgs = "/generalize /oobe /shutdown /mode:vm /quiet"
@@ -66,7 +73,10 @@ if ($Mode -eq "JoinDomain") {
     }
     # Entra-only VMs are joined (and enrolled) by the AADLoginForWindows extension instead.
     if ($AadOnly -ne "1") {
-        $credential = New-Object PSCredential((FromBase64 $DomainJoinUserName64), (ConvertTo-SecureString (FromBase64 $DomainJoinUserPassword64) -AsPlainText -Force))
+        # The scale-set extension passes the user and password plain, Run Command as base64.
+        if ($DomainJoinUserName64) { $DomainJoinUserName = FromBase64 $DomainJoinUserName64 }
+        if ($DomainJoinUserPassword64) { $DomainJoinUserPassword = FromBase64 $DomainJoinUserPassword64 }
+        $credential = New-Object PSCredential($DomainJoinUserName, (ConvertTo-SecureString $DomainJoinUserPassword -AsPlainText -Force))
         $join = @{ DomainName = $DomainFqdn; Credential = $credential; Force = $true }
         if ($DomainJoinOU) { $join.OUPath = $DomainJoinOU }
         Add-Computer @join -WarningAction SilentlyContinue
