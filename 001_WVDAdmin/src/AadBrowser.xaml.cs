@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Microsoft.Azure.Management.Graph.RBAC.Fluent;
 using IAuthenticated = Microsoft.Azure.Management.Fluent.Azure.IAuthenticated;
 
@@ -20,11 +21,12 @@ namespace WVDAdmin
         /// </summary>
         public bool ReturnOk;
         private IAuthenticated Aad;
+        private UserGroupSuggestionProvider Provider;
 
         public AadBrowser(IAuthenticated aad)
         {
             Aad = aad;
-            UserGroupSuggestionProvider provider = new UserGroupSuggestionProvider(aad);
+            Provider = new UserGroupSuggestionProvider(aad);
             // The binding is static, so each new dialog replaces the shared list and starts empty.
             DataContextBinding.UsersGroups = new ObservableCollection<UserGroupSelector>();
             // DataContext is set before InitializeComponent so the ListBox binds to UsersGroups on
@@ -48,6 +50,28 @@ namespace WVDAdmin
 
         private void AadBrowser_Loaded(object sender, RoutedEventArgs e)
         {
+        }
+
+        private void Search_Click(object sender, RoutedEventArgs e)
+        {
+            LbMatches.ItemsSource = Provider.GetSuggestions(TbSearch.Text);
+        }
+
+        private void TbSearch_KeyDown(object sender, KeyEventArgs e)
+        {
+            // Enter searches instead of pressing the default OK button.
+            if (e.Key != Key.Enter)
+                return;
+            e.Handled = true;
+            Search_Click(sender, e);
+        }
+
+        private void Matches_Add(object sender, RoutedEventArgs e)
+        {
+            // An object already in the list is not added twice.
+            foreach (UserGroupSelector userGroup in LbMatches.SelectedItems)
+                if (DataContextBinding.UsersGroups.All(n => n.ObjectId != userGroup.ObjectId))
+                    DataContextBinding.UsersGroups.Add(userGroup);
         }
 
         public static DataContextClassAadBrowser DataContextBinding = new DataContextClassAadBrowser();

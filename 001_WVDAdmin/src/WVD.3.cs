@@ -328,7 +328,7 @@ namespace WVDAdmin
                 var item = group ? "groups" : "users";
                 // Single quotes are doubled because that is how an OData string literal escapes a
                 // quote. The text is then URL-encoded. $top caps the result size at count.
-                var getResponse = httpClient.GetAsync($"{GraphUri}/v1.0/{item}?$filter = startswith(displayName, '{WebUtility.UrlEncode(startingWith?.Replace("'", "''"))}') &$top = {count}").Result;
+                var getResponse = httpClient.GetAsync($"{GraphUri}/v1.0/{item}?$filter=startswith(displayName, '{WebUtility.UrlEncode(startingWith?.Replace("'", "''"))}')&$top={count}").Result;
                 content = getResponse.Content.ReadAsStringAsync().Result;
                 
 
