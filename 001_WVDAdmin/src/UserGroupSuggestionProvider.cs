@@ -9,11 +9,11 @@ namespace WVDAdmin
     /// </summary>
     public class UserGroupSuggestionProvider
     {
-        private IAuthenticated Aad;
-
+        /// <summary>
+        /// The lookups go through WVD's own Graph token, so the directory connection is not kept.
+        /// </summary>
         public UserGroupSuggestionProvider(IAuthenticated aad)
         {
-            Aad = aad;
         }
 
         /// <summary>
