@@ -97,7 +97,7 @@ namespace WVDAdmin
                 if (userGroup.IsGroup) // If group then expand to users members
                     try
                     {
-                        // A group that fails to load is skipped silently, so the result may lack
+                        // A group that fails to load is logged and skipped, so the result may lack
                         // its members rather than fail.
                         foreach (var member in await Aad.ActiveDirectoryGroups.GetById(userGroup.ObjectId).ListMembersAsync())
                         {
@@ -109,8 +109,9 @@ namespace WVDAdmin
                                     hashUpns.Add(o.Inner.UserPrincipalName.ToLower());
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        WVD.Log.Error("Cannot list the members of group " + userGroup.DisplayName + ": " + ex.Message);
                     }
                 else // if user add upn
                 if (!String.IsNullOrEmpty(userGroup.Upn) && !userGroup.IsGuest && !userGroup.Upn.ToLower().Contains("#ext#")) hashUpns.Add(userGroup.Upn.ToLower());

@@ -123,9 +123,9 @@ namespace WVDAdmin
             {
                 var gallery = CbSharedImageGallery.SelectedItem as IGallery;
                 // An image belongs to a gallery when its Id starts with the gallery Id followed by
-                // "/". The slash stops a gallery "g1" from also matching images of "g10".
+                // "/", in any case. The slash stops a gallery "g1" from also matching images of "g10".
                 ListItems.GalleryImages = WVD.AzRes.GalleryImages
-                    .Where(m => m.Id.StartsWith(gallery.Id + "/"))
+                    .Where(m => m.Id.StartsWith(gallery.Id + "/", StringComparison.OrdinalIgnoreCase))
                     .OrderBy(n => n.Name)
                     .ToList();
                 ListItems.PropertiesChanged(nameof(ListItems.GalleryImages));

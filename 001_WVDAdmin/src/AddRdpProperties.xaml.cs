@@ -119,9 +119,9 @@ namespace WVDAdmin
             if (CbSharedImageGallery.SelectedItem != null)
             {
                 var item = CbSharedImageGallery.SelectedItem as IGallery;
-                // An image belongs to the gallery when its resource Id starts with the gallery Id,
-                // such as ".../galleries/g1/images/img" under ".../galleries/g1".
-                ListItems.GalleryImages = WVD.AzRes.GalleryImages.Where(m => m.Id.StartsWith(item.Id)).OrderBy(n => n.Name).ToList();
+                // An image belongs to the gallery when its resource Id starts with the gallery Id and
+                // a slash, in any case, such as ".../galleries/g1/images/img" under ".../galleries/g1".
+                ListItems.GalleryImages = WVD.AzRes.GalleryImages.Where(m => m.Id.StartsWith(item.Id + "/", StringComparison.OrdinalIgnoreCase)).OrderBy(n => n.Name).ToList();
                 ListItems.PropertiesChanged("GalleryImages");
             }
         }

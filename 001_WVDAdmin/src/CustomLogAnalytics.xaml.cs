@@ -73,7 +73,7 @@ namespace WVDAdmin
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             string CodeBase = Assembly.GetExecutingAssembly().GetName().CodeBase;
-            string CodeBasePath = Path.GetDirectoryName(CodeBase);
+            string CodeBasePath = Path.GetDirectoryName(new Uri(CodeBase).LocalPath);
             string Filename = e.Uri.ToString();
             // Links that are neither web nor mail are treated as files in the folder the assembly
             // was loaded from.

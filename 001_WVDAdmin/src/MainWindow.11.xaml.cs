@@ -118,8 +118,8 @@ namespace WVDAdmin
 
                             // Matching tags are appended with a leading separator. Two matching
                             // tags with values a and b give ";a;b", and no matches leave the empty
-                            // string.
-                            foreach (var tag in hostPool?.Tags)
+                            // string, as does a host pool without tags.
+                            foreach (var tag in hostPool?.Tags ?? new Dictionary<string, object>())
                             {
                                 if (tag.Key.StartsWith("WVD.Default.ASG."))
                                 {
@@ -261,7 +261,7 @@ namespace WVDAdmin
                                 // The key is opened, or created if it is missing, so the reads
                                 // below always have a key object. Missing values fall back to
                                 // empty strings.
-                                var key = Registry.CurrentUser.OpenSubKey(keyPath) ?? Registry.CurrentUser.CreateSubKey(keyPath);
+                                using var key = Registry.CurrentUser.OpenSubKey(keyPath) ?? Registry.CurrentUser.CreateSubKey(keyPath);
                                 // A stored workspace id skips the dialog. If the user cancels the
                                 // dialog, the id stays empty and the second workspace lookup below
                                 // is skipped. Any registry or dialog error is swallowed, and

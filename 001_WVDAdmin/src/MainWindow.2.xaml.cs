@@ -48,9 +48,7 @@ namespace WVDAdmin
                 Mouse.OverrideCursor = Cursors.Wait;
 
                 var attr = await aad.RoleDefinitions.ListByScopeAsync(appGroup.Id);
-                // This is a substring match and takes the first hit, so any other role whose name
-                // contains this text and comes first in the list would be used instead.
-                IRoleDefinition roleId = attr.FirstOrDefault(n => n.RoleName.Contains("Desktop Virtualization User"));
+                IRoleDefinition roleId = attr.FirstOrDefault(n => n.RoleName == "Desktop Virtualization User");
                 if (roleId != null)
                 {
                     var roleAssignments = await aad.RoleAssignments.ListByScopeAsync(appGroup.Id);
@@ -475,7 +473,7 @@ namespace WVDAdmin
 
                 string path = WVD.RegKeyPath;
                 // The key is created when it doesn't exist yet, so the first save also works.
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(path, true) ?? Registry.CurrentUser.CreateSubKey(path, true);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(path, true) ?? Registry.CurrentUser.CreateSubKey(path, true);
                 key.SetValue("AzureAd Tenant Id", DataContextBinding.AuthAzureAdId);
                 key.SetValue("Service Principal Id", DataContextBinding.AuthAzureAdServicePrincipalId);
                 key.SetValue("AzureAd Tenant Friendly Name", DataContextBinding.AuthAzureAdFriendlyName ?? "");
@@ -655,9 +653,7 @@ namespace WVDAdmin
                 };
 
                 wsp = WVD.PutRestWorkspace(wsp, true);
-                // This only checks the Id and not wsp itself, so it relies on PutRestWorkspace
-                // returning an object.
-                if (wsp.Id != null)
+                if (wsp?.Id != null)
                 {
                     WVD.Wvd2.Workspaces.Add(wsp);
                     WVD.TreeViewUpdateWvd2();

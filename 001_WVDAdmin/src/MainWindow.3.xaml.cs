@@ -51,9 +51,8 @@ namespace WVDAdmin
                 };
                 HostPool result = WVD.PutRestHostPool(hpool, true);             
                 
-                // Success is judged by a non-null Id on the returned pool. The returned object
-                // itself is not checked for null here.
-                if (result.Id != null)
+                // Success is judged by a returned pool with a non-null Id.
+                if (result?.Id != null)
                 {
                     // The new pool is added to the cache locally and the tree is redrawn, with no
                     // reload from the service.
@@ -227,7 +226,7 @@ namespace WVDAdmin
                     };
                     result = WVD.PutRestAppGroup(result, true);
 
-                    if (result.Id != null)
+                    if (result?.Id != null)
                     {
                         WVD.Wvd2.AppGroups.Add(result);
                         WVD.TreeViewUpdateWvd2();
@@ -300,7 +299,7 @@ namespace WVDAdmin
                 newArr.Remove(appGroupId);
                 ws.Properties.ApplicationGroupReferences = newArr.ToArray();
                 var expectedWs = WVD.PutRestWorkspace(ws, true);
-                if (!string.IsNullOrEmpty(expectedWs.Id))
+                if (!string.IsNullOrEmpty(expectedWs?.Id))
                 {
                     // Only the references are copied back into the cached workspace. Its other
                     // cached properties stay as they were.
@@ -529,8 +528,12 @@ namespace WVDAdmin
             if (selHp != null)
             {
                 // The token, host pool name and expiry shown below all come from this response
-                // object. It is not checked for null here.
+                // object. If no registration is returned, no dialog is shown.
                 var response = WVD.GetRdsSessionHostRegistration(selHp, 3, 1, false);
+                if (response == null)
+                {
+                    return;
+                }
                 var result = new AddNewEntity
                 {
                     TbResource = {Text = response.Token},
@@ -617,10 +620,10 @@ namespace WVDAdmin
                         }
                     };
                     hostPoolV2 = WVD.PutRestHostPool(hostPoolV2, true);
-                    // A null result stops the whole migration. Resources already created stay in
-                    // Azure and in the cache, but the tree is not refreshed, because the refresh
-                    // only runs at the end.
-                    if (hostPoolV2 == null)
+                    // A failed result, null or without an Id, stops the whole migration. Resources
+                    // already created stay in Azure and in the cache, but the tree is not
+                    // refreshed, because the refresh only runs at the end.
+                    if (hostPoolV2?.Id == null)
                     {
                         return;
                     }
@@ -647,7 +650,7 @@ namespace WVDAdmin
                         appGroupV2 = WVD.PutRestAppGroup(appGroupV2, true);
                         // Stopping here leaves the new host pool and any earlier groups in place,
                         // and the remaining groups are never migrated.
-                        if (appGroupV2 == null)
+                        if (appGroupV2?.Id == null)
                         {
                             return;
                         }

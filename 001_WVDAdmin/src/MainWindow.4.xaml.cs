@@ -49,9 +49,10 @@ namespace WVDAdmin
             {
                 IVirtualMachineScaleSetVM source = WVD.AzRes.ScaleSetVms.FirstOrDefault(c => c.Id == _lastAzureId);
                 IVirtualMachineScaleSet parent = WVD.AzRes.ScaleSets.FirstOrDefault(c => c.Id == source.Parent.Id);
-                // The parent scale set's image-version tag holds a date with '#' characters that
-                // are stripped before parsing. A missing tag, null source or parent, or an
-                // unparsable date throws and ends up in the catch below.
+                // The parent scale set's token-valid-to tag (WVD.Ssvm.TagImageVersion is
+                // "WVD.LastTokenValidTo") holds a date with '#' characters that are stripped
+                // before parsing. A missing tag, null source or parent, or an unparsable date
+                // throws and ends up in the catch below.
                 wvdTokenValidTo = DateTime.Parse(parent.Tags.FirstOrDefault(l => l.Key == WVD.Ssvm.TagImageVersion).Value.Replace("#",""));
                 // An hour is the minimum margin: a token valid until 10:30 UTC is refused from
                 // 09:30 UTC on. The null test never fires, because a failed parse throws before
@@ -357,8 +358,8 @@ namespace WVDAdmin
                         // Update the change vie the REST API
                         Log.Info("Saving workspace data");
                         changeWsp = WVD.PutRestWorkspace(changeWsp, true);
-                        // An empty ID in the REST response is treated as a failed update.
-                        if (string.IsNullOrEmpty(changeWsp.Id))
+                        // No REST response, or an empty ID in it, is treated as a failed update.
+                        if (string.IsNullOrEmpty(changeWsp?.Id))
                         {
                             Log.Error("Couldn't update workspace.");
                         }

@@ -226,6 +226,8 @@ namespace WVDAdmin
             if (hostPool != null)
             {
                 Log.Info("Working on host pool " + hostPool.HostPoolName);
+                // The cursor is restored on success and, in the catch below, when a request throws.
+                Cursor oldCursor = Mouse.OverrideCursor;
                 try
                 {
                     // Clone copies the endpoint result into the existing object through the ref
@@ -233,9 +235,6 @@ namespace WVDAdmin
                     // the one updated.
                     WVD.GetRdsHostPoolFromEndpoint(hostPool.TenantName, hostPool.HostPoolName).Clone(ref hostPool);
 
-                    // The wait cursor is only restored on success; an exception inside this try
-                    // skips the restore and leaves the override in place.
-                    Cursor oldCursor = Mouse.OverrideCursor;
                     Mouse.OverrideCursor = Cursors.Wait;
 
                     // Prepare call
@@ -258,8 +257,10 @@ namespace WVDAdmin
 
                     Mouse.OverrideCursor = oldCursor;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Log.Error("Couldn't refresh host pool: " + ex.Message);
+                    Mouse.OverrideCursor = oldCursor;
                 }
 
                 // The schema is rebuilt even when the refresh threw, so the tree reflects whatever
@@ -301,12 +302,12 @@ namespace WVDAdmin
                     // Remove all session hosts with given hostpool
                     WVD.Wvd2.SessionHosts.RemoveAll(n => n.HostPoolId == hostpoolResult.HostPoolId);
                     // Insert new session hosts
-                    WVD.Wvd2.SessionHosts.AddRange(sessionHosts);
+                    WVD.Wvd2.SessionHosts.AddRange(sessionHosts ?? new List<WVD.V2.SessionHost>());
 
                     // Remove all users with given hostpool
                     WVD.Wvd2.UserSessions.RemoveAll(n => n.HostPoolId == hostpoolResult.HostPoolId);
                     // Insert new users
-                    WVD.Wvd2.UserSessions.AddRange(userSessions);
+                    WVD.Wvd2.UserSessions.AddRange(userSessions ?? new List<WVD.V2.UserSession>());
                 }
                 WVD.TreeViewUpdateWvd2();
                 DataContextBinding.HostPoolV2 = hostpoolResult;
@@ -354,7 +355,7 @@ namespace WVDAdmin
                         appGroup.HostPoolName,
                         appGroup.AppGroupName);
 
-                    Log.Info("Found desktop " + remoteDesktop.FriendlyName);
+                    Log.Info("Found desktop " + remoteDesktop?.FriendlyName);
                     appGroup.RemoteDesktop = remoteDesktop;
                 }
                 else
@@ -459,7 +460,7 @@ namespace WVDAdmin
                     // Remove all users with given sessionhost
                     WVD.Wvd2.UserSessions.RemoveAll(n => n.SessionHostId == sessionHost.SessionHostId);
                     // Insert new users
-                    WVD.Wvd2.UserSessions.AddRange(userSessions);
+                    WVD.Wvd2.UserSessions.AddRange(userSessions ?? new List<WVD.V2.UserSession>());
                 }
                 WVD.TreeViewUpdateWvd2();
                 // When the host was removed, resultSh is null and the details pane is cleared.

@@ -42,9 +42,9 @@ namespace WVDAdmin
                     // grid comes up empty.
                     DgHosts.ItemsSource = WVD.RdsTenants.SelectMany(n => n.HostPools.Where(m => m.Uuid.ToString() == TbHostHostPool.Text).SelectMany(o => o.SessionHosts)).ToList();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // ignored
+                    Log.Error("Couldn't refresh session hosts: " + ex.Message);
                 }
                 // The schema is rebuilt whether or not the fetch above succeeded.
                 WVD.BuildSchemaIncremental();
@@ -72,9 +72,9 @@ namespace WVDAdmin
                     em.UserSessions.AddRange(await WVD.GetRdsUserSessionsAsync(em.TenantName, em.HostPoolName));
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // ignored
+                    Log.Error("Couldn't refresh user sessions: " + ex.Message);
                 }
                 WVD.BuildSchemaIncremental();
             }

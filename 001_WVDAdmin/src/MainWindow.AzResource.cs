@@ -39,9 +39,8 @@ namespace WVDAdmin
                 {
                     try
                     {
-                        // Anything that is not an integer ends up in the catch, as do exceptions
-                        // thrown while adding instances, and all of them are logged as a parse
-                        // failure.
+                        // Anything that is not an integer ends up in the catch. Adding the
+                        // instances is not awaited and logs its own failures.
                         var addinstances = int.Parse(dlg.ResourceName);
                         AddAzScalSetInstances(scaleSet, addinstances);
                     }

@@ -28,7 +28,9 @@ namespace WVDAdmin
             DataContextBinding.DeploymentTags.ReadFromRegistry();
 
             // The registry defaults are loaded before the mode flags and lists are set, so the
-            // mode flags always win over any stored values.
+            // mode flags always win over any stored values. Both stay false here: custom and
+            // marketplace images are both taken from Image, while CustomImageMode selects a
+            // gallery image version instead.
             DataContextBinding.Rollout.ReadFromRegistry();
             DataContextBinding.Rollout.CustomImageMode = false;
             DataContextBinding.Rollout.CustomVmMode = false;
@@ -197,11 +199,11 @@ namespace WVDAdmin
 
             // No Secure boot
             ViewSecureBoot.Visibility = Visibility.Hidden;
-            DataContextBinding.Rollout.EnableSecureBoot = false;
 
-            // Here ReadFromRegistry runs after EnableSecureBoot is set. Any stored secure boot
-            // value can therefore override that false, which the image path does not allow.
+            // EnableSecureBoot is set after ReadFromRegistry, as on the image path, so a stored
+            // secure boot value cannot override the false.
             DataContextBinding.Rollout.ReadFromRegistry();
+            DataContextBinding.Rollout.EnableSecureBoot = false;
             DataContextBinding.Rollout.CustomImageMode = false;
             DataContextBinding.Rollout.CustomVmMode = true;
 

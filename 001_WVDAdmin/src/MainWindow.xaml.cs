@@ -374,8 +374,9 @@ namespace WVDAdmin
                 }
 
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                Log.Error("Cannot load the resources: " + exc.Message);
             }
             // Runs after the try block, so the tree is rebuilt even when a load step threw.
             WVD.BuildTreeViewFromSchema();

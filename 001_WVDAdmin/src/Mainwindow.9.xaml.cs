@@ -467,7 +467,7 @@ namespace WVDAdmin
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // getting the path of the directory
-            var assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            var assemblyPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
             // Relative links are resolved against the assembly folder; anything starting with
             // "http" is opened as it is.
             var uriToLaunch = e.Uri.ToString();
@@ -509,12 +509,13 @@ namespace WVDAdmin
                     DgSessionsV2.ItemsSource = WVD.Wvd2.UserSessions;
                 }
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                Log.Error("Cannot load the WVD resources: " + exc.Message);
             }
 
             // The tree is rebuilt even after a failed load, with whatever data is present;
-            // exceptions from the load are discarded.
+            // exceptions from the load are logged.
             if (_v1)
                 WVD.BuildSchemaIncremental();
 
@@ -531,8 +532,9 @@ namespace WVDAdmin
             {
                 await WVD.GetAzureResources();
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                Log.Error("Cannot load the Azure resources: " + exc.Message);
             }
 
             WVD.BuildSchemaIncremental();
@@ -612,7 +614,7 @@ namespace WVDAdmin
             // browse to another file.
             var text = new System.Text.StringBuilder(filePath, MAX_PATH);
 
-            var result = PickIconDlg(myWindow, text, text.MaxCapacity, ref iconIndex);
+            var result = PickIconDlg(myWindow, text, text.Capacity, ref iconIndex);
 
             // a result of zero means that the user clicked "cancel"
             if (result != 0)

@@ -312,7 +312,7 @@ namespace WVDAdmin
                 Microsoft.Azure.Management.Fluent.Azure azAuth = await GetAzureAuthentication(GetSubscriptionFromResourceId(image.GalleryImageVersion.Id));
                 Log.Info(image.DisplayName + ": Deleting gallery image");
                 await azAuth.GalleryImageVersions.DeleteByGalleryImageAsync(Helper.GetResourceGroupFromId(image.GalleryImageVersion.Id),
-                    Helper.GetPartOfId(image.GalleryImageVersion.Id,8), Helper.GetPartOfId(image.GalleryImageVersion.Id, MaxParTasks), image.GalleryImageVersion.Name);
+                    Helper.GetPartOfId(image.GalleryImageVersion.Id,8), Helper.GetPartOfId(image.GalleryImageVersion.Id, 10), image.GalleryImageVersion.Name);
                 // The gallery image version leaves the cache only after a successful delete, and
                 // the schema is then rebuilt.
                 AzRes.GalleryImagesVersions.Remove(image);
@@ -420,6 +420,7 @@ namespace WVDAdmin
             {
                 httpClient.DefaultRequestHeaders.Add("ContentType", "application/json");
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _wvdToken?.access_token);
+                string uriOrg = uri;
                 int retryCount = 0;
                 // There are up to three attempts, 300 ms apart. Setting retryCount to 3 on success
                 // ends the loop. A retry keeps pages already collected in returnObj and continues
@@ -430,7 +431,6 @@ namespace WVDAdmin
                     {
                         int resCount = RdsApiPageSize;
                         string lastEntry = "";
-                        string uriOrg = uri;
                         // Paging runs while a full page comes back; a shorter page ends it. With a
                         // page size of N, pages of N, N, then 3 entries take three requests and
                         // return 2N+3 entries.
@@ -467,7 +467,7 @@ namespace WVDAdmin
                                         // the last entry. SortFieldMixer lowercases the first
                                         // letter so the path matches the JSON property names. The
                                         // uri is rebuilt from uriOrg so LastEntry is not appended
-                                        // twice within one pass.
+                                        // twice, also after a retry.
                                         lastEntry = obj[resCount - 1].SelectToken(SortFieldMixer(sortField)).ToString();
                                         // uriOrg must already carry a query string, because
                                         // LastEntry is joined with "&".

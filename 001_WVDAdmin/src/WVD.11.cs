@@ -358,16 +358,6 @@ namespace WVDAdmin
 
                         var hostPoolTree = WVD.GetTreeViewItem(App.WvdMainForm.trMM, hostPools.Uid);
 
-                        //HOST POOL SCHEMA
-                        List<HostPool> pool = RdsTenants.FirstOrDefault(a => a.Uuid.ToString() == tenantTree.Uid)?.HostPools;
-                        if (pool != null)
-                            foreach (HostPool p in pool)
-                                if (TreeViewItemExist(tenantTree.Items, p.Uuid) == false)
-                                {
-                                    var newHostPool = NewTreeView(p.Uuid.ToString(), p.HostPoolName, "HostPool.png", "HostPool");
-                                    tenantTree.Items.Add(newHostPool);
-                                }
-
                         // Null when the pool node was removed above (its pool is gone): go on with the
                         // next node.
                         if (hostPoolTree == null)
@@ -482,10 +472,6 @@ namespace WVDAdmin
                                         else
                                             image = "RemoteDesktop.png";
                                     }
-                                    else if (CheckPowerStateInTreeView)
-                                    {
-                                        image = "RemoteDesktop.png";
-                                    }
                                     else
                                     {
                                         var scaleSetInstance = WVD.GetAzScaleSetInstance(sessionHost);
@@ -552,6 +538,16 @@ namespace WVDAdmin
                             }
                         }
                     }
+
+                    //HOST POOL SCHEMA
+                    List<HostPool> pool = RdsTenants.FirstOrDefault(a => a.Uuid.ToString() == tenantTree?.Uid)?.HostPools;
+                    if (pool != null)
+                        foreach (HostPool p in pool)
+                            if (TreeViewItemExist(tenantTree.Items, p.Uuid) == false)
+                            {
+                                var newHostPool = NewTreeView(p.Uuid.ToString(), p.HostPoolName, "HostPool.png", "HostPool");
+                                tenantTree.Items.Add(newHostPool);
+                            }
                 }
             }
         }

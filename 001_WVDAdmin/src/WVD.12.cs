@@ -202,7 +202,7 @@ namespace WVDAdmin
                             {
                                 // RDS host objects are matched to the target's ARM host by FQDN
                                 // equal to SessionHostName.
-                                var t = (await GetRestSessionHostsByHostPoolAsync(targetHostPool.TenantName, true)).FirstOrDefault(n => n.Fqdn == sh.SessionHostName);
+                                var t = OrEmptyIfNull(await GetRestSessionHostsByHostPoolAsync(targetHostPool.TenantName, true)).FirstOrDefault(n => n.Fqdn == sh.SessionHostName);
                                 if (t != null)
                                 {
                                     t.Properties.AssignedUser = sh.AssignedUser;
@@ -228,7 +228,7 @@ namespace WVDAdmin
                             if (targetHostPool.TenantGroupName == @"\\WVD2\\")
                             {
                                 // V2 hosts are matched by short name, ignoring case.
-                                var t = (await GetRestSessionHostsByHostPoolAsync(targetHostPool.TenantName, true))
+                                var t = OrEmptyIfNull(await GetRestSessionHostsByHostPoolAsync(targetHostPool.TenantName, true))
                                     .FirstOrDefault(n => String.Equals(n.ShortName, shv.ShortName, StringComparison.CurrentCultureIgnoreCase));
 
                                 if (t != null)

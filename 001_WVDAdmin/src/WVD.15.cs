@@ -300,7 +300,7 @@ namespace WVDAdmin
                 var registryKeyPath = WVD.RegKeyPath + "\\Rollout\\Default";
                 // This key is opened read-only because this method only reads. When the key is
                 // missing it is created first, so rk is not null below.
-                var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath);
+                using var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath);
                 try
                 {
                     ScriptPath = (string)rk.GetValue("ScriptPath", "");
@@ -321,7 +321,7 @@ namespace WVDAdmin
                 var registryKeyPath = WVD.RegKeyPath + "\\Rollout\\Default";
                 // The key is opened with write access because SetValue needs it; a read-only
                 // handle would make the writes below fail into the catch.
-                var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath);
+                using var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath);
                 try
                 {
                     rk.SetValue("ScriptPath", ScriptPath, RegistryValueKind.String);
@@ -359,7 +359,7 @@ namespace WVDAdmin
                 var registryKeyPath = WVD.RegKeyPath + "\\Rollout\\Default";
                 // The key is opened writable because reading also writes the re-encrypted
                 // passwords back.
-                var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath, true);
+                using var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath, true);
                 try
                 {
 
@@ -429,7 +429,7 @@ namespace WVDAdmin
             public void WriteToRegistry()
             {
                 var registryKeyPath = WVD.RegKeyPath + "\\Rollout\\Default";
-                var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath);
+                using var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath);
                 try
                 {
                     rk.SetValue("VmName", VmName, RegistryValueKind.String);
@@ -556,7 +556,7 @@ namespace WVDAdmin
                 var registryKeyPath = WVD.RegKeyPath + "\\Rollout\\Default";
                 // As in Rollout, the key is opened writable so the decrypted passwords can be
                 // written back re-encrypted.
-                var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath, true);
+                using var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath, true);
                 try
                 {
                     DomainFqdn = (string)rk.GetValue("DomainFqdn", "contoso.com");
@@ -597,7 +597,7 @@ namespace WVDAdmin
             public void WriteToRegistry()
             {
                 var registryKeyPath = WVD.RegKeyPath + "\\Rollout\\Default";
-                var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath);
+                using var rk = Registry.CurrentUser.OpenSubKey(registryKeyPath, true) ?? Registry.CurrentUser.CreateSubKey(registryKeyPath);
                 try
                 {
                     rk.SetValue("DomainFqdn", DomainFqdn, RegistryValueKind.String);

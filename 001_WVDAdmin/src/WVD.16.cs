@@ -335,6 +335,7 @@ namespace WVDAdmin
                     if (isSnapShot)
                     {
                         WVD.Log.Warning("Ephemeral disks are not supported while directly building vms based on an existing VM. Use a custom image to create ephemeral hosts");
+                        App.WvdMainForm.ViewBackGroundProcessesSub(logGuid);
                         return null;
                     }
 
@@ -531,7 +532,7 @@ namespace WVDAdmin
                         }
                     }
                 }
-                else if (isZonePlaced)
+                else if (isZonePlaced && !isSnapShot)
                 {
                     // Zone-placed VMs from an image or gallery use a managed OS disk with
                     // ReadWrite caching and the mapped storage type.
@@ -805,7 +806,7 @@ namespace WVDAdmin
                     // only; the message is logged unchanged.
                     foreach (var x in (await vm.RunCommandAsync(runCmdInput)).Value)
                     {
-                        if (x.Code.ToLower().Contains("/StdErr/".ToLower()) & !string.IsNullOrEmpty(x.Message.Replace("{", "[").Replace("}", "]")))
+                        if (x.Code.ToLower().Contains("/StdErr/".ToLower()) && !string.IsNullOrEmpty(x.Message?.Replace("{", "[").Replace("}", "]")))
                         {
                             WVD.Log.Error(vmName + ": An error occurred running the customization script: " + x.Message);
                             errorOccurrd = true;
@@ -817,13 +818,18 @@ namespace WVDAdmin
                     if (errorOccurrd == true)
                     {
                         WVD.Log.Error(vmName + ": The vm is running but maybe not accessible as a WVD session host. Keep in mind to remove the vm, disk, nic to avoid additional costs");
+                        App.WvdMainForm.ViewBackGroundProcessesSub(logGuid);
                         return null;
                     }
 
                     // Generalizing ends with the guest shutting itself down. Polling every 5
-                    // seconds waits for Stopped, with no timeout, before the VM is started again.
+                    // seconds waits for Stopped before the VM is started again; a guest that has
+                    // not stopped within 60 minutes, e.g. after a failed sysprep, fails the build.
+                    DateTime powerOffDeadline = DateTime.UtcNow.AddMinutes(60);
                     while (vm.PowerState != PowerState.Stopped)
                     {
+                        if (DateTime.UtcNow > powerOffDeadline)
+                            throw new Exception("The vm did not power off after generalizing");
                         WVD.Log.Info(vmName + ": Waiting for the vm (power off)");
                         await vm.RefreshAsync();
                         await Task.Delay(5000);
@@ -850,7 +856,7 @@ namespace WVDAdmin
 
                     foreach (var x in (await vm.RunCommandAsync(runCmdInput)).Value)
                     {
-                        if (x.Code.ToLower().Contains("/StdErr/".ToLower()) & !string.IsNullOrEmpty(x.Message.Replace("{", "[").Replace("}", "]")))
+                        if (x.Code.ToLower().Contains("/StdErr/".ToLower()) && !string.IsNullOrEmpty(x.Message?.Replace("{", "[").Replace("}", "]")))
                         {
                             WVD.Log.Error(vmName + ": An error occurred running the customization script: " + x.Message);
                             errorOccurrd = true;
@@ -860,6 +866,7 @@ namespace WVDAdmin
                     if (errorOccurrd == true)
                     {
                         WVD.Log.Error(vmName + ": The vm is running but maybe not accessible as a WVD session host. Keep in mind to remove the vm, disk, nic to avoid additional costs");
+                        App.WvdMainForm.ViewBackGroundProcessesSub(logGuid);
                         return null;
                     }
 
@@ -1171,9 +1178,9 @@ namespace WVDAdmin
                         WVD.Log.Info(vmName + ": Assigning session host to ASG / LB Backend-Pools");
                         // The PUT replaces the NIC's properties with just this content. Settings
                         // not written here are not carried over, including the single IP
-                        // configuration named "primary".
+                        // configuration named "primary"; the deployment tags are sent again.
                         await azure.GenericResources.Inner.CreateOrUpdateByIdWithHttpMessagesAsync(nicId, "2020-05-01",
-                            new GenericResourceInner(nicRegion, null, null, null, null, null, nicProperties, null, null, null, null));
+                            new GenericResourceInner(nicRegion, null, null, null, deploymentTags, null, nicProperties, null, null, null, null));
                     }
                     catch (Exception ex)
                     {
@@ -1302,7 +1309,7 @@ namespace WVDAdmin
                 // return null: the VM is still recorded and returned.
                 foreach (var status in (await vm.RunCommandAsync(joinCmdInput)).Value)
                 {
-                    if (status.Code.ToLower().Contains("/StdErr/".ToLower()) & !string.IsNullOrEmpty(status.Message.Replace("{", "[").Replace("}", "]")))
+                    if (status.Code.ToLower().Contains("/StdErr/".ToLower()) && !string.IsNullOrEmpty(status.Message?.Replace("{", "[").Replace("}", "]")))
                     {
                         WVD.Log.Error(vmName + ": An error occurred running the customization script: " + status.Message);
                         errorOccurrd = true;

@@ -26,7 +26,7 @@ namespace WVDAdmin
             // endpoint, then reads each pool individually with the newer api-version so the full
             // pool properties are returned.
             List<RestAzureResource> restAzureResources = await GetListFromRestAsync<RestAzureResource>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + "/subscriptions/" + subscription + "/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/hostpools'&api-version=2019-10-01"), log);
-            foreach (RestAzureResource restAzureResource in restAzureResources)
+            foreach (RestAzureResource restAzureResource in OrEmptyIfNull(restAzureResources))
             {
                 // One request per pool, awaited in turn, so the total time grows with the number
                 // of pools in the subscription.
@@ -83,7 +83,7 @@ namespace WVDAdmin
             // The resources filter only yields IDs, so each app group is then fetched in full by
             // its ID.
             List<RestAzureResource> restAzureResources = GetListFromRest<RestAzureResource>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + "/subscriptions/" + subscription + "/resources?$filter=resourceType eq 'Microsoft.DesktopVirtualization/applicationgroups'&api-version=2019-10-01"), log);
-            foreach (RestAzureResource restAzureResource in restAzureResources)
+            foreach (RestAzureResource restAzureResource in OrEmptyIfNull(restAzureResources))
             {
                 V2.AppGroup appgroup = WorkRestResourceFromRest<V2.AppGroup>(new HttpRequestMessage(HttpMethod.Get, ManagementUri + restAzureResource.id + "?api-version=2024-04-03"), null, log);
                 if (log) Log.Info("Working on appgroup " + appgroup.Name);

@@ -95,7 +95,7 @@ namespace WVDAdmin
                     }
                 };
 
-                T day = JsonConvert.DeserializeObject<T>(content);
+                T day = JsonConvert.DeserializeObject<T>(content, serializersSettings);
                 return day;
             }
             catch (Exception ex)
@@ -166,7 +166,7 @@ namespace WVDAdmin
                 };
 
 
-                var t = JsonConvert.DeserializeObject<T>(content);
+                var t = JsonConvert.DeserializeObject<T>(content, serializersSettings);
                 return t;
             }
             catch (Exception ex)

@@ -120,8 +120,8 @@ namespace WVDAdmin
                 do
                 {
 
-                    // The marker is inserted without URL encoding.
-                    string url = storageAccount.Inner.PrimaryEndpoints.File + share + "?comp=listhandles&marker=" + marker;
+                    // The marker is URL-encoded, as it can hold reserved characters.
+                    string url = storageAccount.Inner.PrimaryEndpoints.File + share + "?comp=listhandles&marker=" + Uri.EscapeDataString(marker);
 
                     HttpClient httpClient = new HttpClient();
                     AzureFilesHandler azureFilesHandler = null;
@@ -225,7 +225,7 @@ namespace WVDAdmin
                 {
 
                     // This is an account-level list call, so no share name appears in the path.
-                    string url = storageAccount.Inner.PrimaryEndpoints.File + "?comp=list&marker=" + marker;
+                    string url = storageAccount.Inner.PrimaryEndpoints.File + "?comp=list&marker=" + Uri.EscapeDataString(marker);
 
                     HttpClient httpClient = new HttpClient();
                     AzureFilesShares filesandFolders = null;

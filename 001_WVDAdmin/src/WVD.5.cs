@@ -43,6 +43,7 @@ public partial class WVD
             var azure = await GetAzureAuthentication();
             if (azure == null) {
                 Log.Error("Cannot authenticate. Check the service principal configuration");
+                Mouse.OverrideCursor = oldCursor;
                 return false;
             }
             var subsTask = azure.Subscriptions.ListAsync();
@@ -211,7 +212,7 @@ public partial class WVD
             Log.Info("Reading from Azure API finished.");
         } catch (Exception e) {
             Log.Error("While getting resource from Azure: " + e.Message + " " + e.StackTrace);
-            // The cursor is restored on both exit paths so it does not stay on Wait after an
+            // The cursor is restored on every exit path so it does not stay on Wait after an
             // error.
             Mouse.OverrideCursor = oldCursor;
             return false;

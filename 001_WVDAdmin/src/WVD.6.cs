@@ -226,7 +226,7 @@ namespace WVDAdmin
                     return Microsoft.Azure.Management.Fluent.Azure.Configure().WithUserAgent("pid-00000000-0000-0000-0000-000000000000", "0").Authenticate(azCred);
                 }
 
-                return Microsoft.Azure.Management.Fluent.Azure.Configure().WithUserAgent("pid-00000000-0000-0000-0000-000000000000 ", "0").Authenticate(azCred);
+                return Microsoft.Azure.Management.Fluent.Azure.Configure().WithUserAgent("pid-00000000-0000-0000-0000-000000000000", "0").Authenticate(azCred);
             }
             catch (Exception ex)
             {

@@ -315,7 +315,7 @@ namespace WVDAdmin
             CheckAuthentication();
 
             // Send message
-            Tuple<bool, string> response = ExecHttpPost(DeploymentUrl + $"/RdsManagement/V1/TenantGroups/{userMessage.TenantGroupName}/Tenants/{userMessage.TenantName}/HostPools/{userMessage.HostPoolName}/SessionHosts/{userMessage.SessionHostName}/Sessions/{userMessage.SessionId}/actions/send-message-user?MessageTitle={userMessage.MessageTitle}&MessageBody={userMessage.MessageBody}", "{\"Headers\":[{\"Key\":\"Content-Type\",\"Value\":[\"text/plain; charset=utf-8\"]}]}", true);
+            Tuple<bool, string> response = ExecHttpPost(DeploymentUrl + $"/RdsManagement/V1/TenantGroups/{userMessage.TenantGroupName}/Tenants/{userMessage.TenantName}/HostPools/{userMessage.HostPoolName}/SessionHosts/{userMessage.SessionHostName}/Sessions/{userMessage.SessionId}/actions/send-message-user?MessageTitle={Uri.EscapeDataString(userMessage.MessageTitle)}&MessageBody={Uri.EscapeDataString(userMessage.MessageBody)}", "{\"Headers\":[{\"Key\":\"Content-Type\",\"Value\":[\"text/plain; charset=utf-8\"]}]}", true);
             return response.Item1;
         }
 
@@ -325,7 +325,7 @@ namespace WVDAdmin
             CheckAuthentication();
 
             // Send message
-            Tuple<bool, string> response = await ExecHttpPostAsync(DeploymentUrl + $"/RdsManagement/V1/TenantGroups/{userMessage.TenantGroupName}/Tenants/{userMessage.TenantName}/HostPools/{userMessage.HostPoolName}/SessionHosts/{userMessage.SessionHostName}/Sessions/{userMessage.SessionId}/actions/send-message-user?MessageTitle={userMessage.MessageTitle}&MessageBody={userMessage.MessageBody}", "{\"Headers\":[{\"Key\":\"Content-Type\",\"Value\":[\"text/plain; charset=utf-8\"]}]}", true);
+            Tuple<bool, string> response = await ExecHttpPostAsync(DeploymentUrl + $"/RdsManagement/V1/TenantGroups/{userMessage.TenantGroupName}/Tenants/{userMessage.TenantName}/HostPools/{userMessage.HostPoolName}/SessionHosts/{userMessage.SessionHostName}/Sessions/{userMessage.SessionId}/actions/send-message-user?MessageTitle={Uri.EscapeDataString(userMessage.MessageTitle)}&MessageBody={Uri.EscapeDataString(userMessage.MessageBody)}", "{\"Headers\":[{\"Key\":\"Content-Type\",\"Value\":[\"text/plain; charset=utf-8\"]}]}", true);
             return response.Item1;
         }
 

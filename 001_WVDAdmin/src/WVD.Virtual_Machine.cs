@@ -32,12 +32,18 @@ namespace WVDAdmin
         public static async Task<bool> ResizeVmAsync(IVirtualMachine vm, int sizeGb)
         {
             Guid jobId = (App.WvdMainForm.ViewBackGroundProcessesAdd(vm?.Name, "Resizing VM"));
+            // Declared here so that a failure can still revoke the disk access and remove the
+            // temporary resources.
+            Microsoft.Azure.Management.Fluent.Azure azBase = null;
+            IDisk osDisk = null;
+            IDisk emptyDisk = null;
+            Microsoft.Azure.Management.Storage.Fluent.IStorageAccount storageAccount = null;
 
             try
             {
                 int newSizeGbyte = sizeGb;
 
-                var azBase = await GetAzureAuthentication(GetSubscriptionFromResourceId(vm.Id));
+                azBase = await GetAzureAuthentication(GetSubscriptionFromResourceId(vm.Id));
                 Log.Info(vm.Name + ": Starting VM");
 
                 // Virtual machine must be started
@@ -45,10 +51,10 @@ namespace WVDAdmin
 
                 Log.Info(vm.Name + ": Getting disk");
                 // Get the os disk
-                IDisk osDisk = await azBase.Disks.GetByIdAsync(vm.OSDiskId);
+                osDisk = await azBase.Disks.GetByIdAsync(vm.OSDiskId);
 
                 // Creation of a empty disk with the wished target size
-                IDisk emptyDisk = await azBase.Disks.Define(osDisk.Name + "-emy.vhd")
+                emptyDisk = await azBase.Disks.Define(osDisk.Name + "-emy.vhd")
                    .WithRegion(vm.RegionName)
                     .WithExistingResourceGroup(vm.ResourceGroupName)
                    .WithData()
@@ -62,7 +68,7 @@ namespace WVDAdmin
                 // Storage account names allow only lowercase letters and digits and at most 24
                 // characters; the GUID without dashes has 32 characters, Substring(12) keeps 20,
                 // plus "temp" gives 24.
-                var storageAccount = await azBase.StorageAccounts
+                storageAccount = await azBase.StorageAccounts
                 .Define("temp" + Guid.NewGuid().ToString().Replace("-", "").Substring(12).ToLower())
                 .WithRegion(vm.Region)
                 .WithExistingResourceGroup(vm.ResourceGroupName)
@@ -95,7 +101,7 @@ namespace WVDAdmin
                     // A failure is only a non-empty message on a standard-error stream; the
                     // message for a partition already at the requested size is accepted so
                     // repeated runs go on.
-                    if (item.Code.ToLower().Contains("/StdErr/".ToLower()) & (!String.IsNullOrEmpty(item.Message)) & !item.Message.Contains("The partition is already the requested size"))
+                    if (item.Code.ToLower().Contains("/StdErr/".ToLower()) && (!String.IsNullOrEmpty(item.Message)) && !item.Message.Contains("The partition is already the requested size"))
                     {
                         Log.Error(vm.Name + ": While running a script. Error message: " + item.Message);
                         Log.Info(vm.Name + ": Cleaning up");
@@ -193,7 +199,7 @@ namespace WVDAdmin
 
                 ManagedDiskData manageddisk = new ManagedDiskData(vm.RegionName)
                 {
-                    HyperVGeneration = osDisk.HyperVGeneration == HyperVGeneration.V1 ? Azure.ResourceManager.Compute.Models.HyperVGeneration.V1 : Azure.ResourceManager.Compute.Models.HyperVGeneration.V2,
+                    HyperVGeneration = osDisk.HyperVGeneration == HyperVGeneration.V2 ? Azure.ResourceManager.Compute.Models.HyperVGeneration.V2 : Azure.ResourceManager.Compute.Models.HyperVGeneration.V1,
                     Sku = manageddisk_ref.Value.Data.Sku,
                     SecurityProfile = manageddisk_ref.Value.Data.SecurityProfile,
                     SupportsHibernation = manageddisk_ref.Value.Data.SupportsHibernation,
@@ -277,9 +283,24 @@ namespace WVDAdmin
             }
             catch (Exception e)
             {
-                // An exception after the temporary resources were created leaves them and any
-                // granted disk access in place.
+                // Granted disk access is revoked and the temporary resources created so far are
+                // removed, as on success; a failing cleanup step is only logged.
                 Log.Error(vm.Name + ": Resizing of the vm was not successful. Please check your VM. " + e.Message);
+                try
+                {
+                    if (osDisk != null)
+                        await osDisk.RevokeAccessAsync();
+                    if (emptyDisk != null)
+                        await emptyDisk.RevokeAccessAsync();
+                    if (storageAccount != null)
+                        await azBase.StorageAccounts.DeleteByIdAsync(storageAccount.Id);
+                    if (emptyDisk != null)
+                        await azBase.Disks.DeleteByIdAsync(emptyDisk.Id);
+                }
+                catch (Exception cleanupEx)
+                {
+                    Log.Error(vm.Name + ": Cleaning up was not successful. " + cleanupEx.Message);
+                }
                 App.WvdMainForm.ViewBackGroundProcessesSub(jobId);
                 return false;
             }

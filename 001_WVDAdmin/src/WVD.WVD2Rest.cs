@@ -232,7 +232,7 @@ namespace WVDAdmin
             var galleriesImages = GetSubTreeViewItemById(root.Items, "GalleryImagesRoot")
                                   ?? NewTreeView("GalleryImagesRoot", "Image Galleries", "SharedGalleries.png", "GalleryImagesRoot", false);
             var storageAccounts = GetSubTreeViewItemById(root.Items, "StorageAccountRoot")
-                                  ?? NewTreeView("StorageAccountRoot", "Storage Accounts", "StorageAccounts.png", "GalleryImagesRoot", false);
+                                  ?? NewTreeView("StorageAccountRoot", "Storage Accounts", "StorageAccounts.png", "StorageAccountRoot", false);
             var marketPlaceImage = GetSubTreeViewItemById(root.Items, "MarketPlaceImagesRoot")
                                    ?? NewTreeView("MarketPlaceImagesRoot", "Market Place Images", "ImageMp.png", "MarketPlaceImagesRoot", false);
             // Custom Images

@@ -247,7 +247,6 @@ namespace WVDAdmin
 
             appGroups = await appGroupsTask;
 
-            oldCursor = Mouse.OverrideCursor;
             Mouse.OverrideCursor = Cursors.Wait;
             Log.Info("Reading app and desktops from ARM");
             List<Task<List<WVD.V2.App>>> appTasks = new List<Task<List<V2.App>>>();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
@@ -165,7 +166,7 @@ namespace WVDAdmin
             {
                 // Seconds are written as a raw number and can be fractional. For example, 90
                 // minutes and 1.5 seconds past the epoch is written as 5401.5.
-                writer.WriteRawValue(((DateTime)value - _epoch).TotalSeconds.ToString() ?? "");
+                writer.WriteRawValue(((DateTime)value - _epoch).TotalSeconds.ToString(CultureInfo.InvariantCulture) ?? "");
             }
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
@@ -176,9 +177,9 @@ namespace WVDAdmin
                     return null;
                 }
 
-                // The value must parse as a whole number of seconds. For example, 86400 reads as
-                // 1970-01-02 00:00 UTC.
-                return _epoch.AddSeconds(long.Parse(reader.Value.ToString()));
+                // The value is read as a number of seconds, whole or fractional. For example, 86400
+                // reads as 1970-01-02 00:00 UTC.
+                return _epoch.AddSeconds(Convert.ToDouble(reader.Value, CultureInfo.InvariantCulture));
             }
         }
 
@@ -279,7 +280,7 @@ namespace WVDAdmin
                                     // column at the same index. Json.NET converts the string into
                                     // the property type of T on deserialization, so numeric or
                                     // boolean columns still arrive as strings here.
-                                    resultJson = resultJson + "\"" + reader.Data.Columns[j].Name + "\":\"" + row[j] + "\",";
+                                    resultJson = resultJson + "\"" + reader.Data.Columns[j].Name + "\":" + JsonConvert.ToString(row[j]) + ",";
                                 }
 
                                 resultJson += "},";

@@ -287,10 +287,13 @@ namespace WVDAdmin
 
                     // The generalize script is expected to shut the guest down when it finishes,
                     // so power-off is the completion signal. The loop re-reads the power state
-                    // every 5 seconds and has no upper bound, so a script that never powers off
-                    // blocks here.
+                    // every 5 seconds; a guest that has not stopped within 60 minutes, e.g. after a
+                    // failed sysprep, fails the capture.
+                    DateTime powerOffDeadline = DateTime.UtcNow.AddMinutes(60);
                     while (temporaryVm.PowerState != PowerState.Stopped)
                     {
+                        if (DateTime.UtcNow > powerOffDeadline)
+                            throw new Exception("The temporary vm did not power off after generalizing");
                         Log.Info(templateVm.Name + ": Waiting for the temporary vm (power off)");
                         await temporaryVm.RefreshAsync();
                         await Task.Delay(5 * 1000);

@@ -116,8 +116,8 @@ namespace WVDAdmin
                 }
 
                 // An empty, "1.0.0" or "0.0.0" version means the next free version should be
-                // chosen. If the gallery image has no versions yet, the version is left unchanged,
-                // so an empty entry stays empty.
+                // chosen. If the gallery image has no versions yet, a given version is kept and an
+                // empty entry becomes "1.0.0".
                 if (azureGallery && (string.IsNullOrEmpty(capture.GalleryVersion) || capture.GalleryVersion == "1.0.0" || capture.GalleryVersion == "0.0.0"))
                 {
                     string tmp = "0.0.0";
@@ -154,6 +154,10 @@ namespace WVDAdmin
                         }
                         tmp = $"{part1}.{part2}.{part3}";
                         capture.GalleryVersion = tmp;
+                    }
+                    else if (string.IsNullOrEmpty(capture.GalleryVersion))
+                    {
+                        capture.GalleryVersion = "1.0.0";
                     }
                 }
 
@@ -225,15 +229,15 @@ namespace WVDAdmin
 
                 if (templateVm.OSDiskId != null)
                 {
-                    if (string.Equals((await azure.Disks.GetByIdAsync(templateVm.OSDiskId)).HyperVGeneration.Value, "V2", StringComparison.CurrentCultureIgnoreCase))
+                    if (string.Equals((await azure.Disks.GetByIdAsync(templateVm.OSDiskId)).HyperVGeneration?.Value, "V2", StringComparison.CurrentCultureIgnoreCase))
                     {
                         hyperVgenType = Microsoft.Azure.Management.Compute.Fluent.Models.HyperVGeneration.V2;
                         hyperVgenTypeType = Microsoft.Azure.Management.Compute.Fluent.Models.HyperVGenerationTypes.V2;
                     }
                 }
 
-                // Only a V1 VM paired with a V2 definition is refused. A V2 VM paired with a V1
-                // definition is only detected here and then continues.
+                // A VM whose generation differs from the gallery definition's is refused, since
+                // no gallery version could be created from it.
                 if (!string.IsNullOrEmpty(image_hyperVGen))
                 {
                     bool nomatch = false;
@@ -241,12 +245,9 @@ namespace WVDAdmin
                     nomatch = nomatch || (image_hyperVGen == "V1" && hyperVgenTypeType == Microsoft.Azure.Management.Compute.Fluent.Models.HyperVGenerationTypes.V2);
                     if (nomatch)
                     {
-                        if (string.Equals(image_hyperVGen, "V2", StringComparison.CurrentCultureIgnoreCase))
-                        {
-                            Log.Error(templateVm.Name + ": The HyperV version of the gallery definition and the VM doesn't match.");
-                            App.WvdMainForm.ViewBackGroundProcessesSub(bgProcessGuid);
-                            return false;
-                        }
+                        Log.Error(templateVm.Name + ": The HyperV version of the gallery definition and the VM doesn't match.");
+                        App.WvdMainForm.ViewBackGroundProcessesSub(bgProcessGuid);
+                        return false;
                     }
                 }
 
@@ -461,10 +462,14 @@ namespace WVDAdmin
                     }
                 }
 
-                // Generalization is expected to end with the guest shutting itself down. This loop
-                // has no timeout, so a guest that never stops blocks the method forever.
+                // Generalization is expected to end with the guest shutting itself down. A guest
+                // that has not stopped within 60 minutes, e.g. after a failed sysprep, fails the
+                // capture.
+                DateTime powerOffDeadline = DateTime.UtcNow.AddMinutes(60);
                 while (temporaryVm.PowerState != PowerState.Stopped)
                 {
+                    if (DateTime.UtcNow > powerOffDeadline)
+                        throw new Exception("The temporary vm did not power off after generalizing");
                     Log.Info(templateVm.Name + ": Waiting for the temporary vm (power off)");
                     await temporaryVm.RefreshAsync();
                     await Task.Delay(5000);
